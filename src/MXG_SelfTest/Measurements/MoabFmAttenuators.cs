@@ -5,7 +5,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
   using Agilent.Etms.MeasurementDrivers.Interfaces;
   using Agilent.TMFramework.ComponentModel;
   using Agilent.Apa.MfgTools.MfgUtils;
-  using Agilent.CalTest.Common;
+  using Agilent.CalTest.Common.CommonTypes;
   using Agilent.CalTest.ModuleCommon;
   using Agilent.CalTest.Modules.MxgCalibration.Utilities;
   using Agilent.CalTest.Modules.MxgSelfTest.Utilities;

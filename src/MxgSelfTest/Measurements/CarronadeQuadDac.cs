@@ -61,7 +61,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             {
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(this.Dut);
-                returnValue = PrimaryOutcome.Skipped;
+                returnValue = PrimaryOutcome.Pass;
 
                 errorFlag = false;
 

@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using Agilent.CalTest.Common;
+using CommonTypes = Agilent.CalTest.Common.CommonTypes;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.MxgCalibration.Utilities;
 using Agilent.CalTest.Modules.MxgSelfTest.Utilities;

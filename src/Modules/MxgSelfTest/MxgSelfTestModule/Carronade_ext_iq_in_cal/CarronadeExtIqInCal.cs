@@ -23,7 +23,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.MxgUtils.Measurements;
 using Agilent.Apa.MfgTools.MxgUtils.Instruments;
 using Agilent.Apa.MfgTools.MxgUtils.Instruments.RfConverters;
-using Agilent.CalTest.Modules.MxgSelfTest.Utilities.SelfTestUtils;
+using static Agilent.CalTest.Modules.MxgSelfTest.Utilities.SelfTestUtils;
 
 namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 {

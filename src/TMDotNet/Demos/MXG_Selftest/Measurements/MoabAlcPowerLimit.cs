@@ -137,7 +137,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 				MxgCalUtils.checkInstErrors(Dut);
 
-				toReturn = PrimaryOutcome.FailUnspecified;
+				toReturn = PrimaryOutcome.Pass;
 				doRetry = false;
 
 

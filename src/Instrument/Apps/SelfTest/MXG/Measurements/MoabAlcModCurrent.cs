@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using Agilent.CalTest.Common;
+using CommonTypes = Agilent.CalTest.Common.CommonTypes;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.MxgCalibration.Measurements;
 using Agilent.CalTest.Modules.MxgCalibration.Utilities;

@@ -21,7 +21,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.WrapperServices
 
         public MxgDatapointService(IConfigurationService configurationService, Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut)
         {
-            MxgDatapointService.SelfTestLimit.Filename = new FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName + "\\" + SELFTEST_XML_LIMITS;
+            MxgDatapointService.SelfTestLimit.Filename = Path.Combine(new FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName, SELFTEST_XML_LIMITS);
             MxgDatapointService.SelfTestLimit.Instrument = dut;
             m_limit = SelfTestLimit.getSelfTestLimit();
             m_limit.loadLimits();
