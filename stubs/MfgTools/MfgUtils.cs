@@ -152,7 +152,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             SettingValue = initSetting;
             MeasValue = initMeas;
             DesiredMeas = desiredMeas;
-            Accuracy = accuracy;
+            Accuracy = Math.Abs(accuracy);   // a tolerance is a magnitude, whatever the sign of the target it came from
             Slope = slopeEstimate;
             MaxIterations = maxIterations;
             SettingLowerLimit = setting.SettingLowerLimit;

@@ -125,7 +125,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
                      if( testSetup[i].testConditionName.Equals( "Powerlimit High, Out" ) ) {
                         Dut.WriteLatch( "MW: POWER_LIMIT_DAC", 4095 );
                         Dut.WriteLatch( "MW: POWER_LIMIT_SEL", 0 );
-                        dataStorage[i] = setDetV( 40000, "MW:LOBx10" );
+                        dataStorage[i] = setDetV( 40000, "MW: LOBx10" );
                         datum = dataStorage[i] + tempCorrection;
                      }
                      else if( testSetup[i].testConditionName.Equals( "PowerLimit @DetLvl Out Delta" ) ) {
