@@ -18,7 +18,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         protected IMxgAdjustment mDut;
         private readonly CalTestAlgorithmAttribute mAttribute;
         private readonly PauseService mPauseService;
-        private int mProgressTotal;
+        private int mProgressTotal;   // the host's progress bar: steps of the running operation
         private int mProgress;
 
         protected MxgAdjustmentBase()
@@ -66,10 +66,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 return LogVerbosityEnum.Normal;
             }
         }
-
-        /// <summary>Progress of the running operation, as steps done of the total.</summary>
-        public int Progress { get { return mProgress; } }
-        public int ProgressTotal { get { return mProgressTotal; } }
 
         protected void SetProgressBarTotalSteps(int steps)
         {
