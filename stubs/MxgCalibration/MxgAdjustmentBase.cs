@@ -18,13 +18,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         protected IMxgAdjustment mDut;
         private readonly CalTestAlgorithmAttribute mAttribute;
         private readonly PauseService mPauseService;
-        private int mProgressTotal;   // the host's progress bar: steps of the running operation
-        private int mProgress;
 
         protected MxgAdjustmentBase()
         {
-            object[] attributes = GetType().GetCustomAttributes(typeof(CalTestAlgorithmAttribute), true);
-            if (attributes.Length > 0) mAttribute = (CalTestAlgorithmAttribute)attributes[0];
+            mAttribute = MxgCalibrationModule.OperationAttribute(GetType());
             mPauseService = new PauseService();
         }
 
@@ -67,16 +64,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
         }
 
-        protected void SetProgressBarTotalSteps(int steps)
-        {
-            mProgressTotal = steps;
-            mProgress = 0;
-        }
+        // The host's progress bar; the stand-in host shows none.
+        protected void SetProgressBarTotalSteps(int steps) { }
 
-        protected void IncrementProgress()
-        {
-            mProgress++;
-        }
+        protected void IncrementProgress() { }
 
         protected T DutAs<T>() where T : class
         {

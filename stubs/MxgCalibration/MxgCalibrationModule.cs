@@ -164,7 +164,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
             }
         }
 
-        private static CalTestAlgorithmAttribute OperationAttribute(Type t)
+        internal static CalTestAlgorithmAttribute OperationAttribute(Type t)
         {
             return (CalTestAlgorithmAttribute)Attribute.GetCustomAttribute(t, typeof(CalTestAlgorithmAttribute), false);
         }
