@@ -48,6 +48,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
          double tempCorrection, boxTemp;
          double datum = 0;
          double powerLimitDac;
+         double powerLimitDacBase = 0;
          double[] dataStorage = new double[9];
 
          int i = 0;
@@ -101,6 +102,15 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
             MxgCalUtils.checkInstErrors( Dut );
             overallResults = PrimaryOutcome.Success;
 
+            if( measureRetry ) {
+               Dut.Frequency_MHz = 1000;
+               LoggingUtils.WriteTextBasedOnVerbosity( LogVerbosityEnum.Quiet, "Setting front panel frequency to " + Dut.Frequency_MHz + " MHz" );
+               SelfTestUtils.initOutput();
+               Dut.WriteLatch( "RF: ALC_MOD_GAIN_DAC", 1200 );
+               Dut.WriteLatch( "MW: ALC_OPEN_LOOP_H", 1 );
+               Dut.WriteLatch( "MW: ALC_RF_OFF_L", 1 );
+            }
+
             measureRetry = false;
 
       //  If the monitoring for Abort is asked for by the calling program, Ignores this StepSequence
@@ -140,7 +150,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
                         datum = dataStorage[i] - dataStorage[1] + tempCorrection;
                      }
                      else if( testSetup[i].testConditionName.Equals( "PowerLimit @DAC-60, Out Delta" ) ) {
-                        powerLimitDac = Dut.ReadLatch( "MW: POWER_LIMIT_DAC" );
+                        if( !repeatMeasurement )
+                           powerLimitDacBase = Dut.ReadLatch( "MW: POWER_LIMIT_DAC" );
+                        powerLimitDac = powerLimitDacBase;
                         powerLimitDac -= 60;
                         if( powerLimitDac < 0 )
                            powerLimitDac += 60;
