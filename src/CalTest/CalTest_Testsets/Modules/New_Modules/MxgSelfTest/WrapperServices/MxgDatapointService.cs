@@ -112,6 +112,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.WrapperServices
                 {
                     m_xmlString = new byte[1];
                 }
+                m_lowerLimit.Clear();
+                m_upperLimit.Clear();
                 readXmlLimitString();
             }
 
