@@ -158,11 +158,15 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         textString = String.Format("  Temperature Correction: {0}", temperatureCorrection);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, textString);
 
+                        if (testConditions[filterIndex].testConditionName.Contains("SW_Fault") &&
+                            testConditions[filterIndex].modFilterCtrl > instMaxFreq)
+                            continue;
+
                         do //  (userResponseOK);
                         {
                             if (testConditions[filterIndex].testConditionName.Contains("SW_Fault"))
                             {
-                                if (testConditions[filterIndex].modFilterCtrl < instMaxFreq)
+                                if (testConditions[filterIndex].modFilterCtrl <= instMaxFreq)
                                 {
                                     ((ISourceAdjustment)Dut).Frequency_MHz = testConditions[filterIndex].modFilterCtrl;
                                     MiscUtils.sleep(10);
