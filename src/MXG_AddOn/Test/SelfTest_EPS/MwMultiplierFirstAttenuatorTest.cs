@@ -181,7 +181,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 textString = String.Format("    Measured Lower Voltage: {0}", lowerAttenVoltage);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, textString);
 
-                                averageDatum = Math.Abs(lowerAttenVoltage - upperAttenVoltage);
+                                averageDatum = Math.Abs(lowerAttenVoltage - upperAttenVoltage) + temperatureCorrection;
 
                                 textString = String.Format("    Delta Voltage: {0}", averageDatum);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, textString);

@@ -192,7 +192,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 statusMsg = string.Format("    Measured Lower Voltage: {0}", lowerLevForDelta);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MaxDetails, statusMsg);
 
-                                measurement = Math.Abs(lowerLevForDelta - upperLevForDelta);
+                                measurement = Math.Abs(lowerLevForDelta - upperLevForDelta) + tempCorrection;
 
                                 statusMsg = string.Format("    Delta Voltage: {0}", measurement);
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MaxDetails, statusMsg);
