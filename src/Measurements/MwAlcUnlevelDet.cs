@@ -247,11 +247,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 //      Low ALC unleveled threshold approximately will peak_out - 4dB
                 else if (testConditions[testNum].testConditionName.Equals("ALC Low"))
                 {
-                  pretune -= 400;
-                  if (pretune < 800)
-                    pretune = 800;
+                  int lowPretune = pretune - 400;
+                  if (lowPretune < 800)
+                    lowPretune = 800;
 
-                  ((ISourceAdjustment)Dut).WriteLatch("RF: ALC_MOD_OFFSET_DAC", pretune);
+                  ((ISourceAdjustment)Dut).WriteLatch("RF: ALC_MOD_OFFSET_DAC", lowPretune);
                   ((ISourceAdjustment)Dut).WriteLatch("MW: ALC_OPEN_LOOP_H", 1);
                   MiscUtils.sleep(200);
 
