@@ -54,6 +54,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 testOutcome = PrimaryOutcome.Pass;
                 passedLimits = false;
+                tempResult.Clear();
 
                 string criteria;
                 double measResult;
@@ -64,9 +65,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 if (false == passedLimits && !AbortRequested)
                 {
+                    int countBefore = tempResult.Count;
                     do
                     {
                         criteria = "Digital Temperature Sense";
+                        tempResult.RemoveRange(countBefore, tempResult.Count - countBefore);
                         double v = Dut.ReadAbus("RF: TEMP_SENSE", 1024, 20, 0);
                         measResult = 25 + (v - (15 - v) / 11000 * 16.2 - 2.98) / 10e-3;
                         
@@ -116,9 +119,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 iiDataPoint = 2;
                 if (false == passedLimits && !AbortRequested)
                 {
+                    int countBefore = tempResult.Count;
                     do
                     {
                         criteria = "PS Temperature Sense";
+                        tempResult.RemoveRange(countBefore, tempResult.Count - countBefore);
                         double v = Dut.ReadAbus("RF: SAIL_TEMP", 1024, 20, 0);
                         double temp_B = (v * 14 / 13 - 2.73) / 10e-3;
                         double temp_AB = (v * 20.1 / 19.1 - 2.73) / 10e-3;
@@ -145,9 +150,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 {
                     if (false == passedLimits && !AbortRequested)
                     {
+                        int countBefore = tempResult.Count;
                         do
                         {
                             criteria = "Synthesizer Temperature Sense";
+                            tempResult.RemoveRange(countBefore, tempResult.Count - countBefore);
                             double v = Dut.ReadAbus("RF: VCO_TEMPSENS", 1024, 20, 0);
                             measResult = v * 100;
                             tempResult.Add(measResult);
@@ -172,9 +179,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 iiDataPoint = 4;
                 if (false == passedLimits && !AbortRequested)
                 {
+                    int countBefore = tempResult.Count;
                     do
                     {
                         criteria = "ALC Temperature Sense";
+                        tempResult.RemoveRange(countBefore, tempResult.Count - countBefore);
                         double v = Dut.ReadAbus("RF: ALC_TC", 1024, 20, 0);
                         measResult = v * 100;
                         tempResult.Add(measResult);
