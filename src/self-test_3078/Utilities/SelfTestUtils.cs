@@ -151,7 +151,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Utilities
         /// </summary>
         public static void setRefNf(double nf)
         {
-            sDut.WriteDevice(":DIAG:REF:NF " + nf);        // REF_PLL_GAIN_BW is set based on N factor
+            sDut.WriteDevice(":DIAG:REF:NF " + nf.ToString(CultureInfo.InvariantCulture));        // REF_PLL_GAIN_BW is set based on N factor
         }
 
         /// <summary>

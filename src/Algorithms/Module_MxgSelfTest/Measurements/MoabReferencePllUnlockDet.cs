@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Agilent.CalTest.Modules.MxgCalibration.MeasurementEquipment;
 using Agilent.CalTest.Modules.MxgCalibration.Utilities;
@@ -176,7 +177,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             String str;
 
-            string ncommand = String.Format(":DIAG:REF:NF {0,-12:f10}", nf);
+            string ncommand = String.Format(CultureInfo.InvariantCulture, ":DIAG:REF:NF {0,-12:f10}", nf);
             Dut.WriteDevice(ncommand);
             MiscUtils.sleep(1000);
 

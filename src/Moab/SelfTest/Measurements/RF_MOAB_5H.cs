@@ -128,7 +128,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, outcome);
             } while (retry);
-            Dut.WriteDevice("diag:fracn:freq " + origFrequency);
+            Dut.WriteDevice("diag:fracn:freq " + origFrequency.ToString(CultureInfo.InvariantCulture));
 
             SelfTestUtils.recallLatches(latchList, latchValues);
             return outcome;

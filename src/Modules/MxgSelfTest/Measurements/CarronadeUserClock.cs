@@ -152,9 +152,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             // restore to old state
             Dut.WriteDevice(":RAD:ARB:STAT OFF");
-            string cmd = String.Format(":RAD:ARB:RSC {0,5:f2}", m_runtimeScale);
+            string cmd = String.Format(CultureInfo.InvariantCulture, ":RAD:ARB:RSC {0,5:f2}", m_runtimeScale);
             Dut.WriteDevice(cmd);
-            cmd = String.Format(":RAD:ARB:SCL:RATE {0:g}", m_arbClockRate);
+            cmd = String.Format(CultureInfo.InvariantCulture, ":RAD:ARB:SCL:RATE {0:g}", m_arbClockRate);
             Dut.WriteDevice(cmd);
 
             if (!sineWavePresent)

@@ -134,7 +134,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
             while (fail);           
-            Dut.WriteDevice("diag:fracn:freq " + frequency);
+            Dut.WriteDevice("diag:fracn:freq " + frequency.ToString(CultureInfo.InvariantCulture));
             SelfTestUtils.recallLatches(latchList, latchValues);
             return testStatus;
         }

@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             #endregion execution loop
 
             // restore original frequency
-            this.Dut.WriteDevice("diag:fracn:freq " + fracn_freq);
+            this.Dut.WriteDevice("diag:fracn:freq " + fracn_freq.ToString(CultureInfo.InvariantCulture));
             SelfTestUtils.recallLatches(latchList, latchValues);
 
             return result;
