@@ -219,8 +219,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                                 MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Setting front panel frequency to " + tParams[i].testFrequency + " MHz");
                                                 resetModCurrent(modInAlcDetOut, modCurrentLevel);
                                                 double tmpDoubler1Gain = set20MultDetLvl(tParams[i].inputDetector * tParams[i].calTargetScale, tParams[i].outputDetector * tParams[i].calTargetScale, tParams[i].attenuator1, tParams[i].attenuator2, tParams[i].gainDAC);
-                                                mod20MultOutArray[i] = ((ISourceAdjustment)Dut).ReadAbus(hibxLatch, 1024, 20, 0) * multDetErrCor(tmpDoubler1Gain, tParams[i].outputDetErrCor);
-                                                datumValue = mod20MultOutArray[i] + tempCorrection;
+                                                mod20MultOutArray[i] = (tmpDoubler1Gain == -999) ? -999 : ((ISourceAdjustment)Dut).ReadAbus(hibxLatch, 1024, 20, 0) * multDetErrCor(tmpDoubler1Gain, tParams[i].outputDetErrCor);
+                                                datumValue = (tmpDoubler1Gain == -999) ? -999 : mod20MultOutArray[i] + tempCorrection;
                                                 messageString = string.Format("  ** DATUM value + temp correction = {0}", datumValue);
                                                 MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, messageString);
                                                 }
@@ -309,8 +309,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                                                 MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "Setting front panel frequency to " + tParams[i].testFrequency + " MHz");
                                                                 resetModCurrent(modInAlcDetOut, modCurrentLevel);
                                                                 double tmpMultiplier = set20MultDetLvl(tParams[i].inputDetector * tParams[i].calTargetScale, tParams[i].outputDetector * tParams[i].calTargetScale, tParams[i].attenuator1, tParams[i].attenuator2, tParams[i].gainDAC);
-                                                                mod20MultOutArray[i] = ((ISourceAdjustment)Dut).ReadAbus(hibxLatch, 1024, 20, 0) * multDetErrCor(tmpMultiplier, tParams[i].outputDetErrCor);
-                                                                datumValue = mod20MultOutArray[i] + tempCorrection;
+                                                                mod20MultOutArray[i] = (tmpMultiplier == -999) ? -999 : ((ISourceAdjustment)Dut).ReadAbus(hibxLatch, 1024, 20, 0) * multDetErrCor(tmpMultiplier, tParams[i].outputDetErrCor);
+                                                                datumValue = (tmpMultiplier == -999) ? -999 : mod20MultOutArray[i] + tempCorrection;
                                                                 messageString = string.Format("  ** DATUM value + temp correction = {0}", datumValue);
                                                                 MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, messageString);
                                                     
