@@ -132,7 +132,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     {
                         // Check the 950 MHz to 1500 MHz divider path.
                         desc = "950 to 1500 MHz";
-                        measVal = checkDividerPath(749.99999999, 4);
+                        measVal = checkDividerPath(1499.99999999, 4);
 
                         if (!compareDatumToLimits(datumIndex, measVal, desc))
                             result = PrimaryOutcome.Fail;
