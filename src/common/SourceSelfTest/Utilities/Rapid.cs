@@ -306,6 +306,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Utilities.Rapid
 		public void resetReader()
 		{
 			reader.BaseStream.Position = 0;
+			readPointer = 0;
 		}
 
         /// <summary>
