@@ -475,7 +475,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Utilities
             }
             else if (((ofsFreq - minOfsFreq) % 125000000.0) != 0.0)
             {
-                actualOfsFreq = 125000000.0 * ((int)(ofsFreq - minOfsFreq) / 125000000) + minOfsFreq;
+                actualOfsFreq = 125000000.0 * ((long)(ofsFreq - minOfsFreq) / 125000000) + minOfsFreq;
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Errors,
                     String.Format("ERROR!  Invalid offset frequency ({0:g} GHz).  Setting to closest lower value of {1:g} GHz",
                         ofsFreq / 1e9, actualOfsFreq / 1e9));
