@@ -72,6 +72,43 @@ namespace MxgSelfTest.Tests
         }
 
         [Fact]
+        public void EachDividerPathIsTunedInsideItsBand()
+        {
+            ExampleRun run = ExampleRun.Start("319");
+
+            Assert.Contains("Setting front panel frequency to 1499.99999999 MHz", run.Output);
+        }
+
+        [Fact]
+        public void AttenuatorStepsCarryTheirTemperatureCorrection()
+        {
+            // A 50 C box: each step's datum is its (static) difference plus sign * (50 - 38.6) * scale / 55.
+            ExampleRun run = ExampleRun.Start(Microwave.Concat(new[] { "--set", "abus RF: ALC_TC = 0.5", "1201", "1203" }).ToArray());
+
+            Assert.Equal(0.0060 * 11.4 / 55, run["AT100 .5 dB Step"].Value, 9);
+            Assert.Equal(0.0445 * 11.4 / 55, run["AT200 .5 dB Step"].Value, 9);
+        }
+
+        [Fact]
+        public void SwitchFaultsAboveTheMaximumFrequencyAreNotRecorded()
+        {
+            ExampleRun run = ExampleRun.Start("--set", "model = N5183B", "--set", "uwave = true", "--set", "maxfreq_mhz = 8000", "1301");
+
+            Assert.Contains(run.Conditions, c => c.Name == "SW_Fault @ 6GHz");
+            Assert.DoesNotContain(run.Conditions, c => c.Name == "SW_Fault @ 9GHz");
+        }
+
+        [Fact]
+        public void FailedDoublerLevelSetIsRecordedAsFailed()
+        {
+            // A static instrument never brings the multiplier detectors to their targets.
+            ExampleRun run = ExampleRun.Start(Microwave.Concat(new[] { "1402" }).ToArray());
+
+            Assert.Equal(-999, run["Filter Mid 23.0 GHz"].Value);
+            Assert.Equal("Fail", run.Statuses[1402]);
+        }
+
+        [Fact]
         public void InteractiveDebugShowsEachReading()
         {
             ExampleRun run = ExampleRun.Start("--flag", "Interactive Debug=High", "201");
