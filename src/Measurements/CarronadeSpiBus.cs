@@ -60,7 +60,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
     {
       initSelfTestUtils();
       // Local Variables
-      bool skip = false; bool retry = false; bool saveData = false;
+      bool testRepeat = false; bool retry = false; bool saveData = false;
       int opnum = OperationNumber;
       string testName;
       double datum;
@@ -74,10 +74,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         MxgCalUtils.writeLogfileHeader(this);
         MxgCalUtils.checkInstErrors(Dut);
         spiBusTestAlgorithmResults = PrimaryOutcome.PASS;
-        skip = false;
+        testRepeat = false;
 
         int spiBusList = 0;
-        if (!skip)
+        if (!testRepeat)
         {
           if (!AbortRequested)
           {
@@ -90,7 +90,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 spiBusTestAlgorithmResults = PrimaryOutcome.FAIL;
 
               checkFlagsAndPause(spiBusList, datum, testName,
-                out retry, out skip, out saveData);
+                out retry, out testRepeat, out saveData);
             }
             while (retry);
 
@@ -106,7 +106,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         MxgCalUtils.checkInstErrors(Dut);
         MxgCalUtils.writeLogfileFooter(this, spiBusTestAlgorithmResults);
       }
-      while (skip);
+      while (testRepeat);
 
       SelfTestUtils.recallLatches(latchList, latchValues);
 

@@ -49,7 +49,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             // fail flag is set if limits are exceeded
             bool retry = false; // retries entire group of test results
-            bool fail = false;
+            bool testRepeat = false;
             bool abortTest = false;
             bool initFpga = false;
             int operationIndex = this.OperationNumber;
@@ -64,7 +64,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
 
                 testStatus = PrimaryOutcome.Pass;
-                fail = false;
+                testRepeat = false;
 
                 int testRun = 0;
                 bool qdrPassed;
@@ -105,7 +105,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test QDR1
                 int operationStep = 0;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58191;
                     double testLine58191;
@@ -118,7 +118,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58191 = 0;
                         if (!compareDatumToLimits(operationStep, testLine58191, testName))
                             testStatus = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(operationStep, testLine58191, testName, out retry, out fail, out abortTest);
+                        checkFlagsAndPause(operationStep, testLine58191, testName, out retry, out testRepeat, out abortTest);
                     }
                     while (retry);
                     addTestResult(operationStep, testLine58191, tm58191 = "Apps FPGA - QDR1");
@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test QDR2
                 operationStep = 1;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -139,7 +139,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = 0;
                         if (!compareDatumToLimits(operationStep, testLine58181, testName))
                             testStatus = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortTest);
+                        checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortTest);
                     }
                     while (retry);
                     addTestResult(operationStep, testLine58181, tm58181 = "Apps FPGA - QDR2");
@@ -147,7 +147,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test QDR3
                 operationStep = 2;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -160,7 +160,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = 0;
                         if (!compareDatumToLimits(operationStep, testLine58181, testName))
                             testStatus = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortTest);
+                        checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortTest);
                     }
                     while (retry);
                     addTestResult(operationStep, testLine58181, tm58181 = "Apps FPGA - QDR3");
@@ -176,7 +176,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
 
-            while (fail);
+            while (testRepeat);
 
             // Return instrument status
             SelfTestUtils.recallHermesLatches(hermesLatchList, hermesLatchValues);

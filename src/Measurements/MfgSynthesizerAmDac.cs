@@ -32,7 +32,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
 
             bool retry = false; // retries entire group of test results
-            bool fail = false;
+            bool testRepeat = false;
             bool abortflag = false;
             int operationIndex = this.OperationNumber;
 
@@ -54,7 +54,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // -- CAL STEP --
                 testStatus = PrimaryOutcome.Pass;
 
-                fail = false;
+                testRepeat = false;
                 // Set OPAMP band to narrow
                 SelfTestUtils.opampBand(true);
                
@@ -62,7 +62,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test DAC QDAC=0
                 int operationStep = 0;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -75,7 +75,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = Dut.ReadAbus("RF: OPAMP_BAND", 1024, 20, 10);
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -84,7 +84,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                   // Test DAC QDAC = 16384 (1/2 max pos)
                 operationStep = 1;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -97,7 +97,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = Dut.ReadAbus("RF: OPAMP_BAND", 1024, 20, 10);
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -106,7 +106,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 
                 // Test DAC QDAC = 32767 (max pos)
                 operationStep = 2;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -119,7 +119,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = Dut.ReadAbus("RF: OPAMP_BAND", 1024, 20, 10);
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -128,7 +128,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test DAC QDAC = 49152 (1/2 max neg)
                 operationStep = 3;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -141,7 +141,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = Dut.ReadAbus("RF: OPAMP_BAND", 1024, 20, 10);
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -150,7 +150,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test DAC QDAC = 32768 (max neg)
                 operationStep = 4;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -163,7 +163,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = Dut.ReadAbus("RF: OPAMP_BAND", 1024, 20, 10);
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -179,7 +179,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // Write test footer in log file.
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
-            while(fail);
+            while(testRepeat);
 
             // Restore resource driver
             SelfTestUtils.recallLatches(latchList, latchValues);

@@ -36,7 +36,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             // fail flag is set if limits are exceeded
             bool retry = false; // retries entire group of test results
-            bool fail = false;
+            bool testRepeat = false;
             bool abortflag = false;
             int operationIndex;
             int operationNumber = this.OperationNumber;
@@ -69,7 +69,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // -- CAL STEP --
                 testStatus = PrimaryOutcome.Pass;
 
-                fail = false;
+                testRepeat = false;
 
                 int ier=(int)Dut.ReadLatch("RF: INT_ENABLE");
                 Dut.WriteLatch("RF: INT_ENABLE", ier & 0x367); // Keep only bits 0, 1, 2, 5, 6, 8 and 9
@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Failing Limit
                 int operationStep = 0;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     do
                     {
@@ -102,7 +102,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(operationStep, value, testName))
                             testStatus = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(operationStep, value, testName, out retry, out fail, out abortflag);
+                        checkFlagsAndPause(operationStep, value, testName, out retry, out testRepeat, out abortflag);
 
                     }
                     while (retry);
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Failing Limit
                 operationStep = 1;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     do
                     {
@@ -123,7 +123,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(operationStep, value, testName))
                             testStatus = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(operationStep, value, testName, out retry, out fail, out abortflag);
+                        checkFlagsAndPause(operationStep, value, testName, out retry, out testRepeat, out abortflag);
 
                     }
                     while (retry);
@@ -132,7 +132,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Failing Limit
                 operationStep = 2;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     do
                     {
@@ -142,7 +142,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(operationStep, value, testName))
                             testStatus = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(operationStep, value, testName, out retry, out fail, out abortflag);
+                        checkFlagsAndPause(operationStep, value, testName, out retry, out testRepeat, out abortflag);
 
                     }
                     while (retry);
@@ -161,7 +161,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // Write test footer in log file.
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
-            while (fail);
+            while (testRepeat);
             SelfTestUtils.setRefNf(refNf);
             SelfTestUtils.recallLatches(latchList, latchValues);
             return testStatus;

@@ -35,8 +35,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             initSelfTestUtils();
 			// Declare variables.
-			bool measComplete = false;				// measComplete == true means that there are no more limits to be tested.
-			bool retestRequested;					// Used by CheckForRepeatMeasurement() to indicate that the
+			bool testRepeat = false;				// measComplete == true means that there are no more limits to be tested.
+			bool abortFlag;					// Used by CheckForRepeatMeasurement() to indicate that the
 													// user is requesting to run this measurement again.??
 			int currentMeasCount = OperationNumber;
 
@@ -44,7 +44,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 			// define local variables
 			String testName = "";
-			bool acquirePass = false;				// Indicates whether Acquisition data passed or failed.
+			bool condRepeat = false;				// Indicates whether Acquisition data passed or failed.
 			double datumValue = 0.0;					// Datum collected during the tests.??
 			int testNum = 0;							// testNum is a counter used to indicate which limit is currently being tested.
 			PrimaryOutcome status;
@@ -56,10 +56,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 
                 status = PrimaryOutcome.Pass;
-				measComplete = false;
+				testRepeat = false;
 
 				//These tests are done only once.
-				if (!measComplete && !AbortRequested)
+				if (!testRepeat && !AbortRequested)
 				{
 					testNum = 0;
 					do
@@ -77,9 +77,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 						// Checks for acquisition statements like "abort", "pause", "verbosity", and "restart".
 						// Checks to see if the user chose to retry the measurement.??
-						checkFlagsAndPause(testNum, datumValue, testName, out acquirePass, out measComplete, out retestRequested);
+						checkFlagsAndPause(testNum, datumValue, testName, out condRepeat, out testRepeat, out abortFlag);
 
-					} while (acquirePass);
+					} while (condRepeat);
 
 					// Format and add this limit's results to the test results string to display later.
 					// Add a line of information describing each limit to the summary of test results.
@@ -89,7 +89,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 
 				testNum = 1;
-				if (!measComplete && !AbortRequested)
+				if (!testRepeat && !AbortRequested)
 				{
 					do
 					{
@@ -107,9 +107,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 						// Checks for acquisition statements like "abort", "pause", "verbosity", and "restart".
 						// Checks to see if the user chose to retry the measurement.??
-						checkFlagsAndPause(testNum, datumValue, testName, out acquirePass, out measComplete, out retestRequested);
+						checkFlagsAndPause(testNum, datumValue, testName, out condRepeat, out testRepeat, out abortFlag);
 
-					} while (acquirePass);
+					} while (condRepeat);
 
 					// Format and add this limit's results to the test results string to display later.
 					// Add a line of information describing each limit to the summary of test results.
@@ -119,7 +119,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 
 				testNum = 2;
-				if (!measComplete && !AbortRequested)
+				if (!testRepeat && !AbortRequested)
 				{
 					do
 					{
@@ -137,9 +137,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 						// Checks for acquisition statements like "abort", "pause", "verbosity", and "restart".
 						// Checks to see if the user chose to retry the measurement.??
-						checkFlagsAndPause(testNum, datumValue, testName, out acquirePass, out measComplete, out retestRequested);
+						checkFlagsAndPause(testNum, datumValue, testName, out condRepeat, out testRepeat, out abortFlag);
 
-					} while (acquirePass);
+					} while (condRepeat);
 
 					// Format and add this limit's results to the test results string to display later.
 					// Add a line of information describing each limit to the summary of test results.
@@ -154,7 +154,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 				MxgCalUtils.writeLogfileFooter(this, status);
 
-			} while (measComplete);
+			} while (testRepeat);
 
 
 			SelfTestUtils.recallLatches(latchList, latchValues);

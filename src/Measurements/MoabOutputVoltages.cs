@@ -84,7 +84,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool restart = false;
             bool pause = false;
-            bool bypass = false;
+            bool abortFlag = false;
             int errorCounter = this.OperationNumber;
             SelfTestUtils.saveLatches(latchList, latchValues);
             double readValue;
@@ -134,7 +134,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                             // Do messy popups.
                             this.checkFlagsAndPause(lp, readValue, labelListTmpPort2[lp],
-                                                    out pause, out restart, out bypass);
+                                                    out pause, out restart, out abortFlag);
                         } while (pause);
 
                         // Add our result.

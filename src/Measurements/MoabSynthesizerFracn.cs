@@ -34,7 +34,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
 
             bool retry = false; 
-            bool fail = false;
+            bool testRepeat = false;
             bool abortflag = false;
             int operationIndex = this.OperationNumber;
 
@@ -55,14 +55,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // -- CAL STEP --
                 testStatus = PrimaryOutcome.Pass;
 
-                fail = false;
+                testRepeat = false;
 
                 int icr = (int)Dut.ReadLatch("RF: INT_ENABLE");
                 Dut.WriteLatch("RF: INT_ENABLE", icr & 0xFFFFC7); // Keep bits 0-23 except bits 3, 4 and 5
 
                 // Unlock detection below the tuning range
                 int operationStep = 0;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58191;
                     double testLine58191;
@@ -74,7 +74,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58191 = testUnlockLow();
                             if (!compareDatumToLimits(operationStep, testLine58191, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58191, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58191, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -83,7 +83,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Lock detection inside the tuning range
                 operationStep = 0;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -95,7 +95,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = testLock();
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -104,7 +104,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Unlock detection above the tuning range
                 operationStep = 0;
-                if (!fail && (!AbortRequested))
+                if (!testRepeat && (!AbortRequested))
                 {
                     string tm58181;
                     double testLine58181;
@@ -116,7 +116,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testLine58181 = testUnlockHigh();
                             if (!compareDatumToLimits(operationStep, testLine58181, testName))
                                 testStatus = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out fail, out abortflag);
+                            checkFlagsAndPause(operationStep, testLine58181, testName, out retry, out testRepeat, out abortflag);
                         }
                     }
                     while (retry);
@@ -133,7 +133,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // Write test footer in log file.
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
-            while (fail);           
+            while (testRepeat);           
             Dut.WriteDevice("diag:fracn:freq " + frequency.ToString(CultureInfo.InvariantCulture));
             SelfTestUtils.recallLatches(latchList, latchValues);
             return testStatus;

@@ -60,7 +60,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
     {
       initSelfTestUtils();
       // Local Variables
-      bool skip = false; bool retry = false; bool saveData = false;
+      bool testRepeat = false; bool retry = false; bool saveData = false;
       int opnum = OperationNumber;
       string testName;
       double datum;
@@ -80,7 +80,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         MxgCalUtils.writeLogfileHeader(this);
         MxgCalUtils.checkInstErrors(Dut);
         sumAttTestAlgorithmResults = PrimaryOutcome.PASS;
-        skip = false;
+        testRepeat = false;
 
         // shut off output amp electronically
         int itmp = (int)((ISourceAdjustment)Dut).ReadLatch("RF: INT_ENABLE");
@@ -93,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         
         // Verification branch
         sumAtten = 0;
-        if (!skip)
+        if (!testRepeat)
         {
           if (!AbortRequested)
           {
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 sumAttTestAlgorithmResults = PrimaryOutcome.FAIL;
 
               checkFlagsAndPause(sumAtten, datum, testName,
-                out retry, out skip, out saveData);
+                out retry, out testRepeat, out saveData);
             }
             while (retry);
 
@@ -121,7 +121,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         }
 
         sumAtten = 1;
-        if (!skip)
+        if (!testRepeat)
         {
           if (!AbortRequested)
           {
@@ -139,7 +139,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 sumAttTestAlgorithmResults = PrimaryOutcome.FAIL;
 
               checkFlagsAndPause(sumAtten, datum, testName,
-                out retry, out skip, out saveData);
+                out retry, out testRepeat, out saveData);
             }
             while (retry);
 
@@ -156,7 +156,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         MxgCalUtils.writeLogfileFooter(this, sumAttTestAlgorithmResults);
 
       }
-      while (skip);
+      while (testRepeat);
 
       SelfTestUtils.recallLatches(latchList, latchValues);
 

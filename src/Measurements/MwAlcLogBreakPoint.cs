@@ -58,10 +58,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 		{
 			initSelfTestUtils();
 			// Declare variables.
-			bool measComplete = false;		// measComplete == true means that there are no more limits to be tested.
-			bool retestRequested;			// Used by CheckForRepeatMeasurement() to indicate that the
+			bool testRepeat = false;		// measComplete == true means that there are no more limits to be tested.
+			bool abortFlag;			// Used by CheckForRepeatMeasurement() to indicate that the
 											// user is requesting to run this measurement again.??
-			bool acquirePass = false;		// Indicates whether Acquisition data passed or failed.
+			bool condRepeat = false;		// Indicates whether Acquisition data passed or failed.
 			double datumValue = 0.0;		// Datum collected during the tests.??
 			double boxTemp;					// For measuring box temperature
 			double tempCorrection;			// To store box temp correction value based on factor above
@@ -104,10 +104,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 
 				status = PrimaryOutcome.Pass;
-				measComplete = false;
+				testRepeat = false;
 			
 				// These tests are done only once.
-				if (!(measComplete) && !AbortRequested)
+				if (!(testRepeat) && !AbortRequested)
 				{
 					for (int i=0; i<testArray.Length; i++)
 					{
@@ -181,9 +181,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 							// Checks for acquisition statements like "abort", "pause", "verbosity", and "restart".
 							// Checks to see if the user chose to retry the measurement.??
 							checkFlagsAndPause((int) testNum, datumValue, testArray[i].testConditionName, 
-								out acquirePass, out measComplete, out retestRequested);
+								out condRepeat, out testRepeat, out abortFlag);
 
-						} while (acquirePass);
+						} while (condRepeat);
 
 						// Format and add this limit's results to the test results string to display later.
 						// Add a line of information describing each limit to the summary of test results.
@@ -199,7 +199,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 				MxgCalUtils.writeLogfileFooter(this, status);
 
-			} while (measComplete);
+			} while (testRepeat);
 
 			((ISourceAdjustment)Dut).Frequency_MHz = freqSelect;
 			LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Setting front panel frequency back to " + 

@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
       // Local Variables
       bool retry = false;
       bool saveData = false;
-      bool skip = false;
+      bool testRepeat = false;
       double datum = 0;
       double datumTempCorrected = 0;
       double loopFrequency = 0;
@@ -192,10 +192,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         MxgCalUtils.writeLogfileHeader(this);
         MxgCalUtils.checkInstErrors(Dut);
         alcUnlevTestAlgorithmResults = PrimaryOutcome.PASS;
-        skip = false;
+        testRepeat = false;
 
         // Verification branch
-        if (!skip)
+        if (!testRepeat)
         {
           if (!AbortRequested)
           {
@@ -308,7 +308,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                   alcUnlevTestAlgorithmResults = PrimaryOutcome.FAIL;
 
                 checkFlagsAndPause(testNum, datumTempCorrected, testConditions[testNum].testConditionName,
-                  out retry, out skip, out saveData);
+                  out retry, out testRepeat, out saveData);
               }
               while (retry);
 
@@ -329,7 +329,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         MxgCalUtils.checkInstErrors(Dut);
         MxgCalUtils.writeLogfileFooter(this, alcUnlevTestAlgorithmResults);
       }
-      while (skip); // Master retry loop
+      while (testRepeat); // Master retry loop
 
       ((ISourceAdjustment)Dut).Frequency_MHz = frontPanelFreq;                 // restore front panel frequency
       LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.DETAIL, "Setting front panel frequency back to " + ((ISourceAdjustment)Dut).Frequency_MHz + " MHz");

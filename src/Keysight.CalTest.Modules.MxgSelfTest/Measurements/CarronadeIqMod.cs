@@ -35,7 +35,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         public override PrimaryOutcome UserRun(object[] passParameters)
         {
             initSelfTestUtils();
-            bool Retest = false, retestFail = false, retestPause = false;
+            bool Retest = false, abortFlag = false, retestPause = false;
             int Oper = OperationNumber;
             string testName;
             double gainIpos = 1.0E-9;
@@ -75,7 +75,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             finalOutcome = PrimaryOutcome.Fail;
 
                         // Check pause/abort/recover flags
-                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                     } while (retestPause);
 
@@ -98,7 +98,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             finalOutcome = PrimaryOutcome.Fail;
 
                         // Check pause/abort/recover flags
-                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                     } while (retestPause);
 
@@ -120,7 +120,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             finalOutcome = PrimaryOutcome.Fail;
 
                         // Check pause/abort/recover flags
-                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                     } while (retestPause);
 
@@ -142,7 +142,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             finalOutcome = PrimaryOutcome.Fail;
 
                         // Check pause/abort/recover flags
-                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                     } while (retestPause);
 
@@ -165,7 +165,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             finalOutcome = PrimaryOutcome.Fail;
 
                         // Check pause/abort/recover flags
-                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                     } while (retestPause);
 
@@ -183,7 +183,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             finalOutcome = PrimaryOutcome.Fail;
 
                         // Check pause/abort/recover flags
-                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                        checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                     } while (retestPause);
 
@@ -205,7 +205,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 finalOutcome = PrimaryOutcome.Fail;
 
                             // Check pause/abort/recover flags
-                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                         } while (retestPause);
 
@@ -228,7 +228,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 finalOutcome = PrimaryOutcome.Fail;
 
                             // Check pause/abort/recover flags
-                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                         } while (retestPause);
 
@@ -251,7 +251,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 finalOutcome = PrimaryOutcome.Fail;
 
                             // Check pause/abort/recover flags
-                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                         } while (retestPause);
 
@@ -274,7 +274,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 finalOutcome = PrimaryOutcome.Fail;
 
                             // Check pause/abort/recover flags
-                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                         } while (retestPause);
 
@@ -298,7 +298,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 finalOutcome = PrimaryOutcome.Fail;
 
                             // Check pause/abort/recover flags
-                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                         } while (retestPause);
 
@@ -317,7 +317,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 finalOutcome = PrimaryOutcome.Fail;
 
                             // Check pause/abort/recover flags
-                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out retestFail);
+                            checkFlagsAndPause(Oper, datum, testName, out retestPause, out Retest, out abortFlag);
 
                         } while (retestPause);
 

@@ -43,7 +43,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
       initSelfTestUtils();     // have to wait to do this until we have hardware
 
       bool abortall = false;            // kill everything flag to shut down properly
-      bool pauseFlag = false;           // sub pause flag.
+      bool testRepeat = false;           // sub pause flag.
       bool retryFlag = false;           // retry this sub step flag.
       int i = this.OperationNumber;     // cal section
 
@@ -58,7 +58,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         MxgCalUtils.checkInstErrors (Dut);       // check that no error occurs before check
 
         iteration = PrimaryOutcome.Pass;
-        pauseFlag = false;
+        testRepeat = false;
         Dut.Frequency_MHz = 566.40625;
 
         // Disable the interrupt enable bits in RF_INT_ENABLE before setting any other PNS_PRESTO registers.
@@ -91,7 +91,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         string testName;
 
         // test start, set up
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 0 dB";
             // testResult contains the difference between the high and low tuning voltages (low tune subtracted from high tune)
@@ -99,91 +99,91 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         } 
         operation = 1;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 6 dB";
             testResult = testFmAtten (0, 225, 0, "6 dB");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 2;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 12 dB 1";
             testResult = testFmAtten (0, 226, 0, "12 dB_1");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 3;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 12 dB 2";
             testResult = testFmAtten (0, 112, 0, "12 dB_2");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 4;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 24 dB 1";
             testResult = testFmAtten (0, 228, 0, "24 dB_1");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 5;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 24 dB 2";
             testResult = testFmAtten (0, 232, 0, "24 dB_2");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 6;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 24 dB 3";
             testResult = testFmAtten (0, 176, 0, "24 dB_3");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 7;
-        if (!(pauseFlag || AbortRequested) && tripleLoop) {
+        if (!(testRepeat || AbortRequested) && tripleLoop) {
           do {    // retry and skip loop.
             testName = "FracN FM Atten at 36 dB";
             testResult = testFmAtten (0, 208, 0, "36 dB");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
@@ -194,105 +194,105 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         Dut.WriteLatch("RF: SYNTH_SUM_OPEN_LOOP_L", 1);
 
         operation = 8;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 0 dB";
             testResult = testFmAtten (1, 224, 256, "0 dB");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         } 
         operation = 9;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 6 dB";
             testResult = testFmAtten (1, 225, 128, "6 dB");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 10;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 12 dB 1";
             testResult = testFmAtten (1, 226, 64, "12 dB_1");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 11;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 12 dB 2";
             testResult = testFmAtten (1, 112, 64, "12 dB_2");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 12;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 24 dB 1";
             testResult = testFmAtten (1, 228, 16, "24 dB_1");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 13;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 24 dB 2";
             testResult = testFmAtten (1, 232, 16, "24 dB_2");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 14;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 24 dB 3";
             testResult = testFmAtten (1, 176, 16, "24 dB_3");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         operation = 15;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Sum FM Atten at 36 dB";
             testResult = testFmAtten (1, 208, 4, "36 dB");
             if (!compareDatumToLimits (operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
         if (AbortRequested) iteration = PrimaryOutcome.Cancel;
         MxgCalUtils.checkInstErrors (Dut);       // check that no error occurs before check
         MxgCalUtils.writeLogfileFooter (this, iteration);// this implements both WriteTestStageFooter and SetTestStageOutcome    
-      } while (pauseFlag);        // this is looking for retest all test instead of resume.
+      } while (testRepeat);        // this is looking for retest all test instead of resume.
       Dut.Frequency_MHz = oldTune;
       SelfTestUtils.recallLatches (latchList, latchValues);
       return iteration;
@@ -424,7 +424,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
       initSelfTestUtils();     // have to wait to do this until we have hardware
 
       bool abortall = false;            // kill everything flag to shut down properly
-      bool pauseFlag = false;           // sub pause flag.
+      bool testRepeat = false;           // sub pause flag.
       bool retryFlag = false;           // retry this sub step flag.
       int i = this.OperationNumber;     // cal section
 
@@ -434,12 +434,12 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         MxgCalUtils.checkInstErrors (Dut);       // check that no error occurs before check
 
         iteration = PrimaryOutcome.Pass;
-        pauseFlag = false;
+        testRepeat = false;
         int operation = 0;
         double testResult;
         string testName;
 
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "RPP Trip Status";
             uint reg = (uint)Dut.ReadLatch("RF: INT_CONDITION");
@@ -449,14 +449,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
             if (!compareDatumToLimits(operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         } 
         if (AbortRequested) iteration = PrimaryOutcome.Cancel;
         MxgCalUtils.checkInstErrors (Dut);       // check that no error occurs before check
         MxgCalUtils.writeLogfileFooter (this, iteration);// this implements both WriteTestStageFooter and SetTestStageOutcome    
-      } while (pauseFlag);
+      } while (testRepeat);
       return iteration;
       }// end UserRun
 
@@ -495,7 +495,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
       initSelfTestUtils();     // have to wait to do this until we have hardware
 
       bool abortall = false;            // kill everything flag to shut down properly
-      bool pauseFlag = false;           // sub pause flag.
+      bool testRepeat = false;           // sub pause flag.
       bool retryFlag = false;           // retry this sub step flag.
       int i = this.OperationNumber;     // cal section
 
@@ -505,7 +505,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         MxgCalUtils.checkInstErrors (Dut);       // check that no error occurs before check
 
         iteration = PrimaryOutcome.Pass;
-        pauseFlag = false;
+        testRepeat = false;
 
         Agilent.CalTest.Common.CommonTypes.DiagnosticFlagsEnum flag;
         string flagString = ConfigurationService.GetFlag("Interactive Debug");
@@ -534,7 +534,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
 
 
         // Test 0: page addressing non-destructive
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Page Addressing";
 
@@ -549,7 +549,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
             if (!compareDatumToLimits(operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         } 
@@ -560,7 +560,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         // Waveform memory Test START and STOP pages parameters
         operation = 1;
         bool waveformTest;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Waveform Memory";
             testResult = 0;
@@ -600,7 +600,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
             if (!compareDatumToLimits(operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           if (!AbortRequested) addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         }
@@ -608,7 +608,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         // Marker memory Test START and STOP pages parameters
         operation = 2;
         bool markerTest;
-        if (!(pauseFlag || AbortRequested)) {
+        if (!(testRepeat || AbortRequested)) {
           do {    // retry and skip loop.
             testName = "Marker Memory";
             testResult = 0;
@@ -646,7 +646,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
             if (!compareDatumToLimits(operation, testResult, testName)) {
               iteration = PrimaryOutcome.Fail;
             }
-            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out pauseFlag, out abortall);
+            checkFlagsAndPause (operation, testResult, testName, out retryFlag, out testRepeat, out abortall);
           } while (retryFlag);
           if (!AbortRequested) addTestResult(operation, testResult, testName); // PassFail limit checked at time of collection.
         } 
@@ -654,7 +654,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
         if (AbortRequested) iteration = PrimaryOutcome.Cancel;
         MxgCalUtils.checkInstErrors (Dut);       // check that no error occurs before check
         MxgCalUtils.writeLogfileFooter (this, iteration);// this implements both WriteTestStageFooter and SetTestStageOutcome    
-      } while (pauseFlag);
+      } while (testRepeat);
       return iteration;
     }// end UserRun
 

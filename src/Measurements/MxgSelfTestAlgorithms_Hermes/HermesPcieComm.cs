@@ -40,9 +40,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool done = false;
+            bool testRepeat = false;
             bool redo = false;
-            bool gpibError = false;
+            bool abortFlag = false;
 
             int opNum = base.OperationNumber;
             SelfTestUtils.saveHermesLatches(hermesLatchList, hermesLatchValues);
@@ -57,10 +57,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 outcome = PrimaryOutcome.Pass;
-                done = false;
+                testRepeat = false;
 
                 testnum = 0;
-                if (!done && !base.AbortRequested)
+                if (!testRepeat && !base.AbortRequested)
                 {
                     do
                     {
@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measured = testPcie() ? 1 : 0;
                         if (!compareDatumToLimits(testnum, measured, testName))
                             outcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(testnum, measured, testName, out redo, out done, out gpibError);
+                        checkFlagsAndPause(testnum, measured, testName, out redo, out testRepeat, out abortFlag);
                     } while (redo); // do while redo
                     addTestResult(testnum, measured, testName);
                 }
@@ -76,7 +76,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 if (base.AbortRequested) outcome = PrimaryOutcome.Aborted;
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, outcome);
-            } while (done);
+            } while (testRepeat);
 
             SelfTestUtils.recallHermesLatches(hermesLatchList, hermesLatchValues);
 

@@ -45,7 +45,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         public override PrimaryOutcome UserRun(object[] passParameters)
         {
             initSelfTestUtils();
-            bool complete = false;
+            bool testRepeat = false;
             bool retry = false;
             bool aborted = false;
             int myOpnum = OperationNumber;
@@ -64,7 +64,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 //Initialize test outcome to pass
                 testOutcome = PrimaryOutcome.Pass;
-                complete = false;
+                testRepeat = false;
 
                 //Turn off Sum Detector Lockout Bit
                 int tempIntEnable = (int)Dut.ReadLatch("RF: INT_ENABLE");
@@ -76,7 +76,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // --- SUM TUNING ---
                 for (int i = 0; i < 5; i++)
                 {
-                    if (!complete && !AbortRequested)
+                    if (!testRepeat && !AbortRequested)
                     {
                         do
                         {
@@ -129,7 +129,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                         testOutcome = PrimaryOutcome.Fail;
                                     break;
                             }
-                            checkFlagsAndPause(i, TestResult, currentTestName, out retry, out complete, out aborted);
+                            checkFlagsAndPause(i, TestResult, currentTestName, out retry, out testRepeat, out aborted);
                         } while (retry);
                         addTestResult(i, TestResult, currentTestName);
                     }
@@ -140,7 +140,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome);
             }
-            while (complete);
+            while (testRepeat);
 
             SelfTestUtils.recallLatches(latchList, latchValues);
             return testOutcome;

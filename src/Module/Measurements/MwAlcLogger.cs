@@ -51,7 +51,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         public override PrimaryOutcome UserRun(object[] passParameters)
         {
             initSelfTestUtils();
-            bool complete = false;
+            bool testRepeat = false;
             bool retry = false;
             bool aborted = false;            
             double currentModTemp;
@@ -95,10 +95,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 //Initialize test outcome to pass
                 testOutcome = PrimaryOutcome.Pass;
-                complete = false;
+                testRepeat = false;
 
                 //Executing Tests---------------------------------
-                if (!complete && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 for (int i = 0; i < testArray.Length; i++)
                 {
                     failedIndex = i;
@@ -156,7 +156,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                         //Suspend or Abort test depending on flag status
                         checkFlagsAndPause(failedIndex, MeasResult, testArray[i].testConditionName,
-                                           out retry, out complete, out aborted);
+                                           out retry, out testRepeat, out aborted);
                     } while (retry);
 
                     addTestResult(failedIndex, MeasResult, testArray[i].testConditionName);
@@ -169,7 +169,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome);
             }//do
-            while (complete);
+            while (testRepeat);
 
             // _____Return resources to default state_____
             Dut.Frequency_MHz = origFreq;

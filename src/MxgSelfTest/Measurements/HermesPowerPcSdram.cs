@@ -53,7 +53,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Test execution loops
             //
             bool timeToRetest = false;
-            bool timeToAbort = false;
+            bool condRepeat = false;
             bool fpgaWorks = false;
             bool hardFail = false;
     
@@ -100,9 +100,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             outcome = PrimaryOutcome.Fail;
                         }
 
-                        checkFlagsAndPause(i, result, dispString, out timeToAbort, out timeToRetest, out hardFail);
+                        checkFlagsAndPause(i, result, dispString, out condRepeat, out timeToRetest, out hardFail);
 
-                    } while (timeToAbort);
+                    } while (condRepeat);
 
                     addTestResult(i, result, dispString);
                 }

@@ -89,9 +89,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             // local variable declarations
             initSelfTestUtils();
-            bool stopNow = false;
+            bool testRepeat = false;
             bool redoTest = false;
-            bool ignoreTest = false;
+            bool abortFlag = false;
             int operNumber = this.OperationNumber;
             string testName;
             double measuredValue = 0.0;
@@ -107,7 +107,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader( this );
                 MxgCalUtils.checkInstErrors( Dut );
                 outcome = PrimaryOutcome.Pass;  // default
-                stopNow = false;
+                testRepeat = false;
 
                 //Throw warning to the read on the screen
                 SelfTestUtils.initOutput();
@@ -130,7 +130,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                  ********************************************/
 
                 //0
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 0;
                     do
@@ -144,13 +144,13 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
 
                 //1
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 1;
                     do
@@ -164,13 +164,13 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
 
                 //2
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 2;
                     do
@@ -184,14 +184,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
 
 
                 //3
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 3;
                     do
@@ -205,13 +205,13 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
 
                 //4
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 4;
                     do
@@ -225,13 +225,13 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
 
                 //5
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 5;
                     do
@@ -245,7 +245,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
@@ -257,7 +257,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter( this, outcome );
-            } while(stopNow);
+            } while(testRepeat);
 
             //restore the latches
             SelfTestUtils.recallLatches( latchList, latchValues );
@@ -504,9 +504,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             // local variable declarations
             initSelfTestUtils();
-            bool stopNow = false;
+            bool testRepeat = false;
             bool redoTest = false;
-            bool ignoreTest = false;
+            bool abortFlag = false;
             int operNumber = this.OperationNumber;
             string testName;
             double measuredValue = 0.0;
@@ -541,7 +541,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader( this );
                 MxgCalUtils.checkInstErrors( Dut );
                 outcome = PrimaryOutcome.Pass;  // default
-                stopNow = false;
+                testRepeat = false;
 
                 Dut.Frequency_MHz = 1000;
 
@@ -555,7 +555,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                  ********************************************/
 
                 //0
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 0;
                     do
@@ -573,7 +573,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
 
                     addTestResult(operNumber, measuredValue, testName);
@@ -582,7 +582,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 base.IncrementProgress();
 
                 //1
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 1;
                     do
@@ -599,7 +599,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
@@ -607,7 +607,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 base.IncrementProgress();
 
                 //2
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 2;
                     do
@@ -622,7 +622,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
@@ -630,7 +630,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 base.IncrementProgress();
 
                 //3
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 3;
                     do
@@ -645,7 +645,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
@@ -653,7 +653,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 base.IncrementProgress();
 
                 //4
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 4;
                     do
@@ -668,7 +668,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
@@ -676,7 +676,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 base.IncrementProgress();
 
                 //5
-                if(!stopNow && !AbortRequested)
+                if(!testRepeat && !AbortRequested)
                 {
                     operNumber = 5;
                     do
@@ -691,7 +691,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         /*** Checks for any flags ***/
-                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out stopNow, out ignoreTest);
+                        checkFlagsAndPause(operNumber, measuredValue, testName, out redoTest, out testRepeat, out abortFlag);
                     } while(redoTest);
                     addTestResult(operNumber, measuredValue, testName);
                 }
@@ -705,7 +705,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter( this, outcome );
-            } while(stopNow);
+            } while(testRepeat);
 
 
             //Restore the frequency

@@ -58,7 +58,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Initialize utilities after measurement object available
             initSelfTestUtils();
 
-            bool loopback, repeat, abort;
+            bool testRepeat, repeat, abort;
             int num = OperationNumber;
             string curTest;
             double retVal;
@@ -81,7 +81,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Presume pass, calibrate will set to fail if needed
                 retOutcome = PrimaryOutcome.Pass;
-                loopback = false;                      // check needed for measurements
+                testRepeat = false;                      // check needed for measurements
 
                 // Disable all unmaskable interrupt overflow conditions
                 int intEnable = (int)Dut.ReadLatch("RF: INT_ENABLE");
@@ -99,7 +99,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                  ******************/
                 // 500 MHz Detector
                 num = 0;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -108,14 +108,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // 1 GHz Detector
                 num = 1;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -124,7 +124,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
@@ -136,7 +136,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, retOutcome);
-            } while (loopback);
+            } while (testRepeat);
 
             // Restore ReferenceOscNF to what it was originally
             SelfTestUtils.setRefNf(nf);

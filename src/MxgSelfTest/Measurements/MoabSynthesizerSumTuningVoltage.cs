@@ -59,7 +59,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Test execution loops
             //
             bool timeToRetest = false;
-            bool timeToAbort = false;
+            bool condRepeat = false;
             bool hardFail = false;
 
             // Setup Operation counters
@@ -117,9 +117,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             outcome = PrimaryOutcome.Fail;
                         }
 
-                        checkFlagsAndPause(i, result, dispString, out timeToAbort, out timeToRetest, out hardFail);
+                        checkFlagsAndPause(i, result, dispString, out condRepeat, out timeToRetest, out hardFail);
 
-                    } while (timeToAbort);
+                    } while (condRepeat);
 
                     addTestResult(i, result, dispString);
                 }
@@ -145,9 +145,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             outcome = PrimaryOutcome.Fail;
                         }
 
-                        checkFlagsAndPause(i, result, dispString, out timeToAbort, out timeToRetest, out hardFail);
+                        checkFlagsAndPause(i, result, dispString, out condRepeat, out timeToRetest, out hardFail);
 
-                    } while (timeToAbort);
+                    } while (condRepeat);
 
                     addTestResult(i, result, dispString);
                 }
@@ -173,9 +173,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             outcome = PrimaryOutcome.Fail;
                         }
 
-                        checkFlagsAndPause(i, result, dispString, out timeToAbort, out timeToRetest, out hardFail);
+                        checkFlagsAndPause(i, result, dispString, out condRepeat, out timeToRetest, out hardFail);
 
-                    } while (timeToAbort);
+                    } while (condRepeat);
 
                     addTestResult(i, result, dispString);
                 }
@@ -202,9 +202,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             outcome = PrimaryOutcome.Fail;
                         }
 
-                        checkFlagsAndPause(i, result, dispString, out timeToAbort, out timeToRetest, out hardFail);
+                        checkFlagsAndPause(i, result, dispString, out condRepeat, out timeToRetest, out hardFail);
 
-                    } while (timeToAbort);
+                    } while (condRepeat);
 
                     addTestResult(i, result, dispString);
                 }

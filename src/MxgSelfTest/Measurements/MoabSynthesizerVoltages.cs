@@ -47,7 +47,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Test execution loops
             //
             bool timeToRetest = false;
-            bool timeToAbort = false;
+            bool condRepeat = false;
             bool hardFail = false;
 
             // Setup Operation counters
@@ -115,8 +115,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             {
                                 outcome = PrimaryOutcome.Fail;
                             }
-                            checkFlagsAndPause(i, datum, voltageRailLabels[i], out timeToAbort, out timeToRetest, out hardFail);
-                        } while (timeToAbort);
+                            checkFlagsAndPause(i, datum, voltageRailLabels[i], out condRepeat, out timeToRetest, out hardFail);
+                        } while (condRepeat);
                         addTestResult(i, datum, voltageRailLabels[i]);
                     }
                 }

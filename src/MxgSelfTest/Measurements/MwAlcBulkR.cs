@@ -59,7 +59,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Test execution loops
             //
             bool timeToRetest = false;
-            bool timeToAbort = false;
+            bool condRepeat = false;
             bool hardFail = false;
 
             double result = 0.0;
@@ -144,8 +144,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             {
                                 outcome = PrimaryOutcome.Fail;
                             }
-                            checkFlagsAndPause(operationIndex, result, testSequence[i].testConditionName, out timeToAbort, out timeToRetest, out hardFail);
-                        } while (timeToAbort);
+                            checkFlagsAndPause(operationIndex, result, testSequence[i].testConditionName, out condRepeat, out timeToRetest, out hardFail);
+                        } while (condRepeat);
 
                         addTestResult(operationIndex, result, testSequence[i].testConditionName);
                     }

@@ -60,7 +60,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool isRetrying = false;
             bool isRepeat = false;
-            bool isSkip = false;
+            bool abortFlag = false;
             double datumValue = 0;
             double tempCorrection;
             double outp_inp_diff = 0;
@@ -225,7 +225,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                     if (!compareDatumToLimits(measurementCtr, datumValue, testArray[measurementCtr].testConditionName))
                                         testStatus = PrimaryOutcome.Failed;
 
-                                    checkFlagsAndPause(measurementCtr, datumValue, testArray[measurementCtr].testConditionName, out isRetrying, out isRepeat, out isSkip);
+                                    checkFlagsAndPause(measurementCtr, datumValue, testArray[measurementCtr].testConditionName, out isRetrying, out isRepeat, out abortFlag);
                                 } while (isRetrying);
 
                                 addTestResult(measurementCtr, datumValue, testArray[measurementCtr].testConditionName);
@@ -310,7 +310,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                         if (!compareDatumToLimits(measurementCtr, datumValue, testArray[measurementCtr].testConditionName))
                                             testStatus = PrimaryOutcome.Failed;
 
-                                        checkFlagsAndPause(measurementCtr, datumValue, testArray[measurementCtr].testConditionName, out isRetrying, out isRepeat, out isSkip);
+                                        checkFlagsAndPause(measurementCtr, datumValue, testArray[measurementCtr].testConditionName, out isRetrying, out isRepeat, out abortFlag);
                                     } while (isRetrying);
 
                                     addTestResult(measurementCtr, datumValue, testArray[measurementCtr].testConditionName);

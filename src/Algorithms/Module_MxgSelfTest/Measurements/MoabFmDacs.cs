@@ -69,7 +69,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             bool adjAgain = false;
             bool tryAgain = false;
 
-            bool errCorrection = false;         // True = continue test with log file error codes
+            bool abortFlag = false;         // True = continue test with log file error codes
 
             int currentTest = OperationNumber;  //GUI
             
@@ -116,7 +116,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_FRACN_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -136,7 +136,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_SUM_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -157,7 +157,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_FRACN_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -178,7 +178,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_SUM_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -199,7 +199,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_FRACN_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -220,7 +220,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_SUM_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -242,7 +242,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_FRACN_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -263,7 +263,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_SUM_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -285,7 +285,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_FRACN_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -306,7 +306,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDoubleVal = Dut.ReadAbus("RF: FM_DAC_SUM_LOOP", 0x0400, 20, 10);
 
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }

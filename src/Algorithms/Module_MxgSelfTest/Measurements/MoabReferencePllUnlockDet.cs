@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             bool adjAgain = false;
             bool tryAgain = false;
 
-            bool errCorrection = false;         // True = continue test with log file error codes
+            bool abortFlag = false;         // True = continue test with log file error codes
 
 
             int currentTest = OperationNumber;  //GUI
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDesc = "PLL Unlock Detector Locked";
                         measDoubleVal = unlockDetectorTest(40, 0);
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -128,7 +128,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDesc = "PLL Unlock Detector Low";
                         measDoubleVal = unlockDetectorTest(39, 1);
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }
@@ -145,7 +145,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         measDesc = "PLL Unlock Detector High";
                         measDoubleVal = unlockDetectorTest(41, 2);
                         if (!compareDatumToLimits(measCount, measDoubleVal, measDesc)) testOutcome = PrimaryOutcome.Failed;
-                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out errCorrection);
+                        checkFlagsAndPause(measCount, measDoubleVal, measDesc, out tryAgain, out adjAgain, out abortFlag);
                     } while (tryAgain);
                     addTestResult(measCount, measDoubleVal, measDesc); //End of Measurement Loop -- adds to data table
                 }

@@ -79,7 +79,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             double measurementValue = 0;
 
             bool retest = false;
-			bool exitTest = false;
+			bool testRepeat = false;
 			bool abort = false;
           double curFreq_MHz = ((ISourceAdjustment) Dut).Frequency_MHz;      // Save instrument settings.
 		  PrimaryOutcome functionResult;
@@ -94,7 +94,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             			functionResult = PrimaryOutcome.Pass;
 			
 			// Initialize exit flag.
-            exitTest = false;
+            testRepeat = false;
 
             // Read ALC control word
             mAlcControl = (int) ((ISourceAdjustment)Dut).ReadLatch("RF: ALC_CONTROL");
@@ -125,14 +125,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         "RF: ALC_REF_PLUS_AM", 1024, 20, 10);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
               
 			base.IncrementProgress();
 			testIdx++;
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test point.
 				do
 				{
@@ -152,14 +152,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -175,14 +175,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 
 				do
@@ -198,14 +198,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -219,14 +219,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -241,14 +241,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
 
                 //
@@ -263,14 +263,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -285,14 +285,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
 
                 //
@@ -307,14 +307,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -328,14 +328,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = ((ISourceAdjustment)Dut).ReadAbus("RF: ALC_REF_PLUS_AM", 1024, 20, 10);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
             
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -348,14 +348,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0, false);
                     
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -367,14 +367,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0x400, false);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -386,14 +386,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0x800, false);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -405,14 +405,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0xc00, false);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
 				} while (retest);
               	addTestResult(testIdx, measurementValue, measurementDetailValue);
 			}
             IncrementProgress();
 			testIdx++;
 			
-			if (!exitTest && !AbortRequested)
+			if (!testRepeat && !AbortRequested)
 			{	// First time into this test.
 				do
 				{
@@ -424,14 +424,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0xfff, false);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -443,14 +443,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0x400, true);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -462,14 +462,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0x800, true);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -481,14 +481,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0xc00, true);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
             IncrementProgress();
             testIdx++;
 
-            if (!exitTest && !AbortRequested)
+            if (!testRepeat && !AbortRequested)
             {	// First time into this test.
                 do
                 {
@@ -500,7 +500,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     measurementValue = testExpAm(0xfff, true);
 
                     if (!compareDatumToLimits(testIdx, measurementValue, measurementDetailValue)) functionResult = PrimaryOutcome.Fail;
-                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out exitTest, out abort);
+                    checkFlagsAndPause(testIdx, measurementValue, measurementDetailValue, out retest, out testRepeat, out abort);
                 } while (retest);
                 addTestResult(testIdx, measurementValue, measurementDetailValue);
             }
@@ -518,7 +518,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             
 			// Write log file footer.
             MxgCalUtils.writeLogfileFooter(this, functionResult);
-		} while (exitTest);
+		} while (testRepeat);
        
         // Restore instrument states.
 

@@ -84,8 +84,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
 
             bool repeat = false;
-            bool fail = false;
-            bool teston = false;
+            bool abortFlag = false;
+            bool condRepeat = false;
             double resultValue = 0;
             double tempLog;
             double alcRefLogTemp;
@@ -242,9 +242,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 }
 
                                 // checkFlagsAndPause reports whether this test condition or the whole test is to be repeated
-                                checkFlagsAndPause(testNumCounter, resultValue, tests[testNumCounter].testConditionName, out teston, out repeat, out fail);
+                                checkFlagsAndPause(testNumCounter, resultValue, tests[testNumCounter].testConditionName, out condRepeat, out repeat, out abortFlag);
                             
-                            } while (teston == true);// close the do loop for allowing repetition
+                            } while (condRepeat == true);// close the do loop for allowing repetition
 
 
                         addTestResult(testNumCounter, resultValue, tests[testNumCounter].testConditionName);

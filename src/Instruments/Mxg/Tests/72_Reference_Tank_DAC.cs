@@ -29,9 +29,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool loopPassFailFlag = false;
+            bool testRepeat = false;
             bool pauseFlag = false;
-            bool pausedFlag = false;
+            bool abortFlag = false;
 
             int iteration = OperationNumber;
             double val;
@@ -51,7 +51,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
 
                 status = PrimaryOutcome.Pass;
-                loopPassFailFlag = false;   // we want to keep checking limits until the operator says verification is over
+                testRepeat = false;   // we want to keep checking limits until the operator says verification is over
 
                 // Turn off internal loops
                 latchVal = (int)((ISourceAdjustment)Dut).ReadLatch("RF: INT_ENABLE");
@@ -65,7 +65,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VerbosityDebug, msg);
 
                 iteration = 0;
-                if (!loopPassFailFlag && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -79,7 +79,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(iteration, val, testStr)) status = PrimaryOutcome.Fail;
 
                         // check flag and set up to loop again if specified
-                        checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out loopPassFailFlag, out pausedFlag);
+                        checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out testRepeat, out abortFlag);
                     } while (pauseFlag);
 
 
@@ -89,7 +89,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 iteration = 1;
 
-                if (!loopPassFailFlag && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -104,7 +104,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(iteration, val, testStr)) status = PrimaryOutcome.Fail;
 
                         // check flag and set up to loop again if specified
-                        checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out loopPassFailFlag, out pausedFlag);
+                        checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out testRepeat, out abortFlag);
                     } while (pauseFlag);
 
                     addTestResult(iteration, val, testStr);
@@ -120,7 +120,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 MxgCalUtils.writeLogfileFooter(this, status);
 
-            } while (loopPassFailFlag);  // this test is tricky, so we might want to test it twice
+            } while (testRepeat);  // this test is tricky, so we might want to test it twice
 
             // Restore the ref from internal
             SelfTestUtils.setRefNf(origNf);

@@ -33,9 +33,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool loopPassFailFlag = false;
+            bool testRepeat = false;
             bool pauseFlag = false;
-            bool pausedFlag = false;
+            bool abortFlag = false;
 
             int iteration = OperationNumber;
             double val;
@@ -53,10 +53,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
 
                 status = PrimaryOutcome.Pass;
-                loopPassFailFlag = false;   // we want to keep checking limits until the operator says verification is over
+                testRepeat = false;   // we want to keep checking limits until the operator says verification is over
                 
                 iteration = 0;
-                if (!loopPassFailFlag && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                         {
                             do
                             {
@@ -67,7 +67,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 if (!compareDatumToLimits(iteration, val, testStr)) status = PrimaryOutcome.Fail;
 
                                 // check flag and set up to loop again if specified
-                                checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out loopPassFailFlag, out pausedFlag);
+                                checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out testRepeat, out abortFlag);
                                 } while (pauseFlag);
                     
                             addTestResult(iteration, val, testStr);
@@ -75,7 +75,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                     iteration = 1;
                     // OperationNumber specifies the next test to perform
-                    if (!loopPassFailFlag && !AbortRequested)
+                    if (!testRepeat && !AbortRequested)
                     {
                         do
                         {
@@ -89,7 +89,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             if (!compareDatumToLimits(iteration, val, testStr)) status = PrimaryOutcome.Fail;
 
                             // check flag and set up to loop again if specified
-                            checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out loopPassFailFlag, out pausedFlag);
+                            checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out testRepeat, out abortFlag);
                         } while (pauseFlag);
 
                         addTestResult(iteration, val, testStr);
@@ -97,7 +97,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     }
                     iteration = 2;
                     // OperationNumber specifies the next test to perform
-                    if (!loopPassFailFlag && !AbortRequested)
+                    if (!testRepeat && !AbortRequested)
                     {
                         do
                         {
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             if (!compareDatumToLimits(iteration, val, testStr)) status = PrimaryOutcome.Fail;
 
                             // check flag and set up to loop again if specified
-                            checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out loopPassFailFlag, out pausedFlag);
+                            checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out testRepeat, out abortFlag);
                         } while (pauseFlag);
 
                         addTestResult(iteration, val, testStr);
@@ -120,7 +120,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                     iteration = 3;
                     // OperationNumber specifies the next test to perform
-                    if (!loopPassFailFlag && !AbortRequested)
+                    if (!testRepeat && !AbortRequested)
                     {
                         do
                         {
@@ -134,7 +134,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             if (!compareDatumToLimits(iteration, val, testStr)) status = PrimaryOutcome.Fail;
 
                             // check flag and set up to loop again if specified
-                            checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out loopPassFailFlag, out pausedFlag);
+                            checkFlagsAndPause(iteration, val, testStr, out pauseFlag, out testRepeat, out abortFlag);
                         } while (pauseFlag);
 
                         addTestResult(iteration, val, testStr);
@@ -149,7 +149,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                     MxgCalUtils.writeLogfileFooter(this, status);
 
-                    } while (loopPassFailFlag);  // again may want to test multiple times
+                    } while (testRepeat);  // again may want to test multiple times
 
             // Set back to original frequency
             ((ISourceAdjustment)Dut).Frequency_MHz = origFreq;

@@ -61,9 +61,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         public override PrimaryOutcome UserRun(System.Object[] passParameters)
         {
             initSelfTestUtils();
-            bool userResponseOK = false;
-            bool recordAsMarginal = false;
-            bool abortSelfTest = false;
+            bool condRepeat = false;
+            bool abortFlag = false;
+            bool testRepeat = false;
             double averageDatum = 0.0;
 
             double boxTemperature;
@@ -131,9 +131,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 
                 testOutcome = PrimaryOutcome.Pass;
-                abortSelfTest = false;
+                testRepeat = false;
 
-                if (!abortSelfTest && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     for (filterIndex = 0; filterIndex < 16; filterIndex++)
                     {
@@ -253,9 +253,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                                         
                             checkFlagsAndPause(filterIndex, averageDatum,
                                 testConditions[filterIndex].testConditionName,
-                                out userResponseOK, out abortSelfTest, out recordAsMarginal);
+                                out condRepeat, out testRepeat, out abortFlag);
 
-                        } while (userResponseOK);
+                        } while (condRepeat);
 
                         addTestResult(filterIndex, averageDatum, testConditions[filterIndex].testConditionName);
 
@@ -303,13 +303,13 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                                 checkFlagsAndPause(filterIndex, averageDatum,
                                     testConditions[filterIndex].testConditionName,
-                                    out userResponseOK, out abortSelfTest, out recordAsMarginal);
+                                    out condRepeat, out testRepeat, out abortFlag);
 
                                 addTestResult(filterIndex, averageDatum, testConditions[filterIndex].testConditionName);
 
                                 IncrementProgress();
 
-                            } while (userResponseOK);
+                            } while (condRepeat);
                         }
                     }
                 }
@@ -321,7 +321,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome); 
 
-            } while (abortSelfTest);
+            } while (testRepeat);
 
             ((ISourceAdjustment)Dut).Frequency_MHz = originalFrequencyMHz;
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Setting front panel frequency back to " + ((ISourceAdjustment)Dut).Frequency_MHz + " MHz");

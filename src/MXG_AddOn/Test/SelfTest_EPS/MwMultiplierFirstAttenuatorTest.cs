@@ -62,9 +62,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         public override PrimaryOutcome UserRun(System.Object[] passParameters)
         {
             initSelfTestUtils();
-            bool userResponseOK = false;
-            bool recordAsMarginal = false;
-            bool abortSelfTest = false;
+            bool condRepeat = false;
+            bool abortFlag = false;
+            bool testRepeat = false;
             double averageDatum = 0.0;
 
             double upperAttenVoltage;
@@ -124,9 +124,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
 
                 testOutcome = PrimaryOutcome.Pass;
-                abortSelfTest = false;
+                testRepeat = false;
 
-                if (!abortSelfTest && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     for (filterIndex = 0; filterIndex < testConditions.Length; filterIndex++)
                     {
@@ -195,11 +195,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                                       
                             checkFlagsAndPause(filterIndex, averageDatum,
                                 testConditions[filterIndex].testConditionName,
-                                out userResponseOK, out abortSelfTest, out recordAsMarginal);
+                                out condRepeat, out testRepeat, out abortFlag);
 
                             
 
-                        } while (userResponseOK);
+                        } while (condRepeat);
 
                         addTestResult(filterIndex, averageDatum, testConditions[filterIndex].testConditionName);
 
@@ -215,7 +215,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 
                 
 
-            } while (abortSelfTest);
+            } while (testRepeat);
 
             ((ISourceAdjustment)Dut).Frequency_MHz = originalFrequencyInMHz;
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Setting front panel frequency back to " + ((ISourceAdjustment)Dut).Frequency_MHz + " MHz");

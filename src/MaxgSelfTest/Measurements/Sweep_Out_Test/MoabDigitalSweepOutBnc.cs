@@ -42,11 +42,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             
             // loop flags
-            bool done = false;
+            bool testRepeat = false;
             bool retest = false;
 
             // bypass the model
-            bool bypass = false;
+            bool abortFlag = false;
 
             // current spot this operation represents
             int currentSpot = OperationNumber;
@@ -72,14 +72,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
 
                 // flag for loop test
-                done = false;
+                testRepeat = false;
 
                 // assume a successful test
                 primaryOutcome = PrimaryOutcome.Passed;
 
                 currentSpot = 0;
 
-                if (!done && !this.AbortRequested)
+                if (!testRepeat && !this.AbortRequested)
                 {
                     do
                     {
@@ -98,7 +98,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(currentSpot, measuredValue, operatorInstructions))
                             primaryOutcome = PrimaryOutcome.Failed;
 
-                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out done, out bypass);
+                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out testRepeat, out abortFlag);
 
                     }
                     while (retest);
@@ -109,7 +109,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 currentSpot = 1;
 
-                if (!done && !this.AbortRequested)
+                if (!testRepeat && !this.AbortRequested)
                 {
                     do
                     {
@@ -129,7 +129,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             primaryOutcome = PrimaryOutcome.Failed;
 
                         
-                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out done, out bypass);
+                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out testRepeat, out abortFlag);
 
                     }
                     while (retest);
@@ -140,7 +140,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 currentSpot = 2;
 
-                if (!done && !this.AbortRequested)
+                if (!testRepeat && !this.AbortRequested)
                 {
                     do
                     {
@@ -160,7 +160,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             primaryOutcome = PrimaryOutcome.Failed;
 
 
-                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out done, out bypass);
+                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out testRepeat, out abortFlag);
 
                     }
                     while (retest);
@@ -171,7 +171,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 currentSpot = 3;
 
-                if (!done && !this.AbortRequested)
+                if (!testRepeat && !this.AbortRequested)
                 {
                     do
                     {
@@ -191,7 +191,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             primaryOutcome = PrimaryOutcome.Failed;
 
 
-                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out done, out bypass);
+                        checkFlagsAndPause(currentSpot, measuredValue, operatorInstructions, out retest, out testRepeat, out abortFlag);
 
                     }
                     while (retest);
@@ -210,7 +210,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // write a footer to the logfile
                 MxgCalUtils.writeLogfileFooter(this, primaryOutcome);
             }
-            while (done);
+            while (testRepeat);
 
             // restore our modified RF latches to their previous values
             SelfTestUtils.recallLatches(latchList, latchValues);

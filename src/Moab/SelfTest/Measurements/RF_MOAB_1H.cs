@@ -28,7 +28,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             bool retry = false;
             bool pause = false;
-            bool skipNextMeas = false;
+            bool abortFlag = false;
             // save the current operation mode
             int origOperationMode = base.OperationNumber;
 
@@ -64,7 +64,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);

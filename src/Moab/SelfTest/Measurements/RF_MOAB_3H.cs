@@ -29,7 +29,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             bool retry = false;
             bool pause = false;
-            bool skipNextMeas = false;
+            bool abortFlag = false;
             // save the current operation mode
             int origOperationMode = base.OperationNumber;
 
@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);
@@ -87,7 +87,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);
@@ -106,7 +106,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);
@@ -125,7 +125,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);
@@ -144,7 +144,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);
@@ -163,7 +163,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datumIndex, measValue, measDesc))
                             outcome = PrimaryOutcome.Fail;
                         // check pause conditions
-                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out skipNextMeas);
+                        checkFlagsAndPause(datumIndex, measValue, measDesc, out pause, out retry, out abortFlag);
                     } while (pause);
 
                     addTestResult(datumIndex, measValue, measDesc);

@@ -31,7 +31,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             bool restart = false;
             bool testAgain = false;
-            bool debugTrack = false;
+            bool abortFlag = false;
             int operationNumber = OperationNumber;
             string operationString;
             double readValue;
@@ -70,7 +70,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -88,7 +88,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -105,7 +105,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -122,7 +122,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -140,7 +140,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -158,7 +158,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -175,7 +175,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -192,7 +192,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -211,7 +211,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -229,7 +229,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -246,7 +246,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -263,7 +263,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -281,7 +281,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -299,7 +299,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -316,7 +316,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }
@@ -333,7 +333,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testIndex, readValue, operationString))
                             localOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out debugTrack);
+                        checkFlagsAndPause(testIndex, readValue, operationString, out testAgain, out restart, out abortFlag);
                     } while (testAgain);
                     addTestResult(testIndex, readValue, operationString);
                 }

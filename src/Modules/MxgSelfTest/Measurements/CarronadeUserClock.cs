@@ -63,9 +63,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool done = false;
+            bool testRepeat = false;
             bool redo = false;
-            bool gpibError = false;
+            bool abortFlag = false;
 
             int opNum = base.OperationNumber;
             // Save initial latch values
@@ -86,7 +86,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 outcome = PrimaryOutcome.Pass;
 
-                done = false;
+                testRepeat = false;
 
                 sineWavePresent = initBox();
 
@@ -95,7 +95,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 testnum = 0;
                 for (; testnum < testFrequency.Length; testnum++)
                 {
-                    if (!done && !base.AbortRequested)
+                    if (!testRepeat && !base.AbortRequested)
                     {
                         do
                         {
@@ -103,7 +103,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             measured = testUserClock(testFrequency[testnum]);
                             if (!compareDatumToLimits(testnum, measured, testName))
                                 outcome = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(testnum, measured, testName, out redo, out done, out gpibError);
+                            checkFlagsAndPause(testnum, measured, testName, out redo, out testRepeat, out abortFlag);
                         } while (redo); // do while redo
                         addTestResult(testnum, measured, testName);
                     }
@@ -116,7 +116,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 restoreBox(sineWavePresent);
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, outcome);
-            } while (done);
+            } while (testRepeat);
 
             SelfTestUtils.recallLatches(latchList, latchValues);
 

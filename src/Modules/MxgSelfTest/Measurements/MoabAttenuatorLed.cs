@@ -41,9 +41,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         public override PrimaryOutcome UserRun(object[] passParameters)
         {
             initSelfTestUtils();
-            bool done = false;
+            bool testRepeat = false;
             bool redo = false;
-            bool gpibError = false;
+            bool abortFlag = false;
             int opNum = base.OperationNumber;
 
             string testName;
@@ -63,10 +63,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 outcome = PrimaryOutcome.Pass;
 
-                done = false;
+                testRepeat = false;
 
                 testnum = 0;
-                if (!done && !base.AbortRequested)
+                if (!testRepeat && !base.AbortRequested)
                 {
                     do
                     {
@@ -80,14 +80,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testnum, measured, testName))
                                 outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testnum, measured, testName, out redo, out done, out gpibError);
+                        checkFlagsAndPause(testnum, measured, testName, out redo, out testRepeat, out abortFlag);
                     } while (redo); // do while redo
 
                     addTestResult(testnum, measured, testName);
                 }
 
                 testnum = 1;
-                if (!done && !base.AbortRequested)
+                if (!testRepeat && !base.AbortRequested)
                 {
                     do
                     {
@@ -101,7 +101,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testnum, measured, testName))
                                 outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testnum, measured, testName, out redo, out done, out gpibError);
+                        checkFlagsAndPause(testnum, measured, testName, out redo, out testRepeat, out abortFlag);
                     } while (redo); // do while redo
 
                     addTestResult(testnum, measured, testName);
@@ -110,7 +110,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 if (base.AbortRequested) outcome = PrimaryOutcome.Aborted;
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, outcome);
-            } while (done);
+            } while (testRepeat);
             return outcome;
 
         }

@@ -23,7 +23,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();    
             bool restart = false;
             bool testAgain = false;
-            bool debugTrack = false;
+            bool abortFlag = false;
             int operationNumber = OperationNumber;
             int i;
             double readValue;
@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             if (!compareDatumToLimits(i, readValue, labelList[i, 0]))
                                 localOutcome = PrimaryOutcome.Fail;
 
-                            checkFlagsAndPause(i, readValue, labelList[i, 0], out testAgain, out restart, out debugTrack);
+                            checkFlagsAndPause(i, readValue, labelList[i, 0], out testAgain, out restart, out abortFlag);
                         } while (testAgain);
                         addTestResult(i, readValue, labelList[i, 0]);
                     }

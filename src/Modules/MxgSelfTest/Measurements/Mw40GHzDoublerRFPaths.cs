@@ -42,9 +42,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
            
             initSelfTestUtils();
-            bool recordData = false;
-            bool waitingForload = false;
-            bool holdForTerm = false;
+            bool abortFlag = false;
+            bool testRepeat = false;
+            bool condRepeat = false;
             double datumValue = 0;
             double modCurrentLevel = 0;
             double modOffset = 0;
@@ -106,8 +106,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     MxgCalUtils.writeLogfileHeader(this);
                     MxgCalUtils.checkInstErrors(Dut);
                     moduleOutcome = PrimaryOutcome.Normal;
-                    waitingForload = false;
-                    if (!waitingForload && !AbortRequested)
+                    testRepeat = false;
+                    if (!testRepeat && !AbortRequested)
                         {
         
                             for (int i = 0; i <= 9; i++)
@@ -229,9 +229,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                             moduleOutcome = PrimaryOutcome.Failed;
                     
                                         // waitForFinalPass AKA pressMFGPASS
-                                        checkFlagsAndPause(testCount, datumValue, tParams[i].testConditionName, out holdForTerm, out waitingForload, out recordData);
+                                        checkFlagsAndPause(testCount, datumValue, tParams[i].testConditionName, out condRepeat, out testRepeat, out abortFlag);
                         
-                                }  while (holdForTerm == true);  // end do-while from terminalPause
+                                }  while (condRepeat == true);  // end do-while from terminalPause
                         
                                 addTestResult(testCount, datumValue, tParams[i].testConditionName);
                                 base.IncrementProgress();
@@ -320,9 +320,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                                             moduleOutcome = PrimaryOutcome.Failed;
                                         
                                                         // waitForFinalPass AKA pressMFGPASS
-                                                        checkFlagsAndPause(testCount, datumValue, tParams[i].testConditionName, out holdForTerm, out waitingForload, out recordData);
+                                                        checkFlagsAndPause(testCount, datumValue, tParams[i].testConditionName, out condRepeat, out testRepeat, out abortFlag);
                             
-                                                        }  while (holdForTerm == true);  // end do-while from terminalPause
+                                                        }  while (condRepeat == true);  // end do-while from terminalPause
                             
                                                         addTestResult(testCount, datumValue, tParams[i].testConditionName);
                                                         base.IncrementProgress();
@@ -335,7 +335,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 // Checking for instrument errors
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, moduleOutcome);
-            } while (waitingForload == true); // end of do-while from pressMFGPASS
+            } while (testRepeat == true); // end of do-while from pressMFGPASS
 
             // Reset latches modified to do the measurements
             ((ISourceAdjustment)Dut).Frequency_MHz = modInFrequencySetting;

@@ -51,7 +51,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool retry = false;
             bool retest = false;
-            bool xTest = false;
+            bool abortFlag = false;
 
             // Observed (datum) value
             double observed = 0.0;
@@ -278,7 +278,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                             if (!compareDatumToLimits(i, observed, tparam[i].testConditionName)) outcome = PrimaryOutcome.Fail;
 
-                            checkFlagsAndPause(i, observed, tparam[i].testConditionName, out retest, out retry, out xTest);
+                            checkFlagsAndPause(i, observed, tparam[i].testConditionName, out retest, out retry, out abortFlag);
 
                         } while (retest);
 

@@ -60,7 +60,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Initialize utilities after measurement object available
             initSelfTestUtils();
 
-            bool loopback, repeat, abort, newBitFile = false;
+            bool testRepeat, repeat, abort, newBitFile = false;
             int num = OperationNumber;
             string curTest;
             double retVal;
@@ -79,7 +79,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Presume pass, calibrate will set to fail if needed
                 retOutcome = PrimaryOutcome.Pass;
-                loopback = false;                      // check needed for measurements
+                testRepeat = false;                      // check needed for measurements
 
                 //
                 // Load given bitfile on Hermes before carrying out tests
@@ -93,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                  ******************/
                 // Trigger 0 low
                 num = 0;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -102,14 +102,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // Trigger 0 high
                 num = 1;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -117,14 +117,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         retVal = testTrigger(0, TriggerState.HIGH);
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // Trigger 1 low
                 num = 2;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -133,14 +133,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // Trigger 1 high
                 num = 3;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -149,14 +149,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // Marker low
                 num = 4;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -165,14 +165,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // Marker high
                 num = 5;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -181,7 +181,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
@@ -190,7 +190,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 if (AbortRequested) retOutcome = PrimaryOutcome.Abort;
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, retOutcome);
-            } while (loopback);
+            } while (testRepeat);
 
             // Return hermes back to original state
             SelfTestUtils.recallHermesLatches(hermesLatchList, hermesLatchValues);

@@ -56,7 +56,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Initialize utilities after measurement object available
             initSelfTestUtils();
 
-            bool loopback, repeat, abort;
+            bool testRepeat, repeat, abort;
             int num = OperationNumber;
             string curTest;
             double retVal;
@@ -74,7 +74,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Presume pass, calibrate will set to fail if needed
                 retOutcome = PrimaryOutcome.Pass;
-                loopback = false;                      // check needed for measurements
+                testRepeat = false;                      // check needed for measurements
 
                 // Disable scaling
                 Dut.WriteLatch("RF: LFOUT_CAL_SCALE", 0);
@@ -84,7 +84,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                  ******************/
                 // LF out at 0V
                 num = 0;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -95,14 +95,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // LF out at 1/2 Max (Positive Range)
                 num = 1;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -112,14 +112,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         retVal = Dut.ReadAbus("RF: LFOUT", 1024, 20.0, 10.0);
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // LF out at Max
                 num = 2;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -129,14 +129,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         retVal = Dut.ReadAbus("RF: LFOUT", 1024, 20.0, 10.0);
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // LF out at 1/2 Min (Negative Range)
                 num = 3;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -146,14 +146,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         retVal = Dut.ReadAbus("RF: LFOUT", 1024, 20.0, 10.0);
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
 
                 // LF out at Min
                 num = 4;
-                if (!loopback && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -163,7 +163,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         retVal = Dut.ReadAbus("RF: LFOUT", 1024, 20.0, 10.0);
                         if (!compareDatumToLimits(num, retVal, curTest))
                             retOutcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(num, retVal, curTest, out repeat, out loopback, out abort);
+                        checkFlagsAndPause(num, retVal, curTest, out repeat, out testRepeat, out abort);
                     } while (repeat);
                     addTestResult(num, retVal, curTest);
                 }
@@ -171,7 +171,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 if (AbortRequested) retOutcome = PrimaryOutcome.Abort;
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, retOutcome);
-            } while (loopback);
+            } while (testRepeat);
 
             // Restore latch values from initial value
             SelfTestUtils.recallLatches(latchList, latchValues);

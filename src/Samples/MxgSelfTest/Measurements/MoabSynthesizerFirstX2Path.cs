@@ -47,7 +47,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool retest = false;
             bool retry = false;
-            bool insertError = false;
+            bool abortFlag = false;
 
             int saveOpNumber = this.OperationNumber;
 
@@ -91,7 +91,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -110,7 +110,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -129,7 +129,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -148,7 +148,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -168,7 +168,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -188,7 +188,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -208,7 +208,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.
@@ -228,7 +228,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(opNum, testResult, testName))
                             outcome = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out insertError);
+                        checkFlagsAndPause(opNum, testResult, testName, out retest, out retry, out abortFlag);
                     } while (retest);
 
                     //-- Datum passed so log it.

@@ -29,7 +29,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             bool doRetest = false;
             bool okToRetest = false;
-            bool skipTest = false;
+            bool abortFlag = false;
             int measurementIndex = OperationNumber;
 
             double value;
@@ -90,7 +90,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             {
                                 value = mDut.ReadAbus(muxPointArray[measurementSelectorV], 128, 20, 1);
                                 if (!compareDatumToLimits(measurementSelectorV, value, limitsArray[measurementSelectorV])) outcome = PrimaryOutcome.Fail;
-                                checkFlagsAndPause(measurementSelectorV, value, limitsArray[measurementSelectorV], out okToRetest, out doRetest, out skipTest);
+                                checkFlagsAndPause(measurementSelectorV, value, limitsArray[measurementSelectorV], out okToRetest, out doRetest, out abortFlag);
                             }
                             while (okToRetest);
                             addTestResult(measurementSelectorV, value, limitsArray[measurementSelectorV]);

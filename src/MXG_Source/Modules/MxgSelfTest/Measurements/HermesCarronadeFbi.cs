@@ -33,7 +33,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             bool doRetest = false;
             bool okToRetest = false;
-            bool skipTest = false;
+            bool abortFlag = false;
             bool hermesFpgaProgrammed = false;
             int measurementIndex = OperationNumber;
             SelfTestUtils.saveLatches(latchList, latchValues);
@@ -66,7 +66,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                         if (!compareDatumToLimits(measurementSelector, value, limit))
                             outcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                     } while (okToRetest);
                     addTestResult(measurementSelector, value, limit);
                 }

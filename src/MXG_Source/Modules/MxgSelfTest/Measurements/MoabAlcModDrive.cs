@@ -33,7 +33,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
             bool doRetest = false;
             bool okToRetest = false;
-            bool skipTest = false;
+            bool abortFlag = false;
             int measurementIndex = OperationNumber;
             double value = 0;
             SelfTestUtils.saveLatches(latchList, latchValues);
@@ -83,7 +83,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         value = testModOffset(0);
                         if(!compareDatumToLimits(measurementSelector, value, limit))
                             outcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                     } while (okToRetest);
                     addTestResult(measurementSelector, value, limit);
                 }
@@ -97,7 +97,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         value = testModOffset(2048);
                         if (!compareDatumToLimits(measurementSelector, value, limit))
                             outcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                     } while (okToRetest);
                     addTestResult(measurementSelector, value, limit);
                 }
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         value = testModOffset(4095);
                         if (!compareDatumToLimits(measurementSelector, value, limit))
                             outcome = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                        checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                     } while (okToRetest);
                     addTestResult(measurementSelector, value, limit);
                 }
@@ -128,7 +128,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             value = testReference(0);
                             if(!compareDatumToLimits(measurementSelector, value, limit))
                                 outcome = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                            checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                         } while (okToRetest);
                         addTestResult(measurementSelector, value, limit);
                     }
@@ -142,7 +142,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             value = testReference(32768);
                             if(!compareDatumToLimits(measurementSelector, value, limit))
                                 outcome = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                            checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                         } while (okToRetest);
                         addTestResult(measurementSelector, value, limit);
                     }
@@ -156,7 +156,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             value = testReference(65535);
                             if(!compareDatumToLimits(measurementSelector, value, limit))
                                 outcome = PrimaryOutcome.Fail;
-                            checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out skipTest);
+                            checkFlagsAndPause(measurementSelector, value, limit, out okToRetest, out doRetest, out abortFlag);
                         } while (okToRetest);
                         addTestResult(measurementSelector, value, limit);
                     }

@@ -36,9 +36,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 		public override PrimaryOutcome UserRun(object[] passParameters)
 		{
 			initSelfTestUtils();
-			bool pause = false;
+			bool abortFlag = false;
 			bool retry = false;
-			bool skip = false;
+			bool testRepeat = false;
 
 			int index = OperationNumber;
 
@@ -55,10 +55,10 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 
 				outcome = PrimaryOutcome.Pass;
-				skip = false;
+				testRepeat = false;
 
 				index = 0;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
@@ -81,7 +81,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 				MxgCalUtils.writeLogfileFooter(this, outcome);
 			}
-			while (skip);
+			while (testRepeat);
 
 			SelfTestUtils.recallLatches(latchList, latchValues);
 			return outcome;

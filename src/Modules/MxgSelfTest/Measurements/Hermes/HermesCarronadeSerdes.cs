@@ -45,9 +45,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 		public override PrimaryOutcome UserRun(object[] passParameters)
 		{
 			initSelfTestUtils();
-			bool pause = false;
+			bool abortFlag = false;
 			bool retry = false;
-			bool skip = false;
+			bool testRepeat = false;
 			bool fpgaDownloaded = false;
 
 			int index = OperationNumber;
@@ -66,13 +66,13 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 
 				outcome = PrimaryOutcome.Pass;
-				skip = false;
+				testRepeat = false;
 
 				fpgaDownloaded |= SelfTestUtils.programHermesFpga(1, mFxFpgaFilename, true);
 
 				// perform alignment from BB to RT
 				index = 0;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -81,7 +81,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
@@ -89,7 +89,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 				// perform alignment from RT to BB
 				index = 1;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -98,7 +98,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 				MxgCalUtils.writeLogfileFooter(this, outcome);
 			}
-			while (skip);
+			while (testRepeat);
 
 			SelfTestUtils.recallHermesLatches(hermesLatchList, hermesLatchValues);
 			SelfTestUtils.recallLatches(latchList, latchValues);

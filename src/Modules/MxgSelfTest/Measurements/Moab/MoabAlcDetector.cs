@@ -45,9 +45,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 		public override PrimaryOutcome UserRun(object[] passParameters)
 		{
 			initSelfTestUtils();
-			bool pause = false;
+			bool abortFlag = false;
 			bool retry = false;
-			bool skip = false;
+			bool testRepeat = false;
 
 			int index = OperationNumber;
 			string label;
@@ -70,14 +70,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 
 				outcome = PrimaryOutcome.Pass;
-				skip = false;
+				testRepeat = false;
 
 				double boxTemp = 100 * Dut.ReadAbus("RF: ALC_TC", 0x80, 20.0, 0);
 				string tempMsg = string.Format("Measured box temperature is {0} C.", boxTemp);
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, tempMsg);
 
 				index = 0;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -87,14 +87,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
 				}
 
 				index = 1;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -104,14 +104,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
 				}
 
 				index = 2;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -120,14 +120,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
 				}
 
 				index = 3;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -137,14 +137,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
 				}
 
 				index = 4;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -154,14 +154,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
 				}
 
 				index = 5;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -170,7 +170,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
 
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
@@ -179,7 +179,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				if (Dut.OptionPresent("506"))// high band option
 				{
 					index = 6;
-					if (!(skip | AbortRequested))
+					if (!(testRepeat | AbortRequested))
 					{
 						do
 						{
@@ -189,14 +189,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 							if (!compareDatumToLimits(index, measurementDatum, label))
 								outcome = PrimaryOutcome.Fail;
 
-							checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+							checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 						}
 						while (retry);
 						addTestResult(index, measurementDatum, label);
 					}
 
 					index = 7;
-					if (!(skip | AbortRequested))
+					if (!(testRepeat | AbortRequested))
 					{
 						do
 						{
@@ -206,14 +206,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 							if (!compareDatumToLimits(index, measurementDatum, label))
 								outcome = PrimaryOutcome.Fail;
 
-							checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+							checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 						}
 						while (retry);
 						addTestResult(index, measurementDatum, label);
 					}
 
 					index = 8;
-					if (!(skip | AbortRequested))
+					if (!(testRepeat | AbortRequested))
 					{
 						do
 						{
@@ -222,7 +222,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 							if (!compareDatumToLimits(index, measurementDatum, label))
 								outcome = PrimaryOutcome.Fail;
 
-							checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+							checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 						}
 						while (retry);
 						addTestResult(index, measurementDatum, label);
@@ -236,7 +236,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 				MxgCalUtils.writeLogfileFooter(this, outcome);
 			}
-			while (skip);
+			while (testRepeat);
 
 			Dut.Frequency_MHz = saveFreq;
 

@@ -31,9 +31,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 		public override PrimaryOutcome UserRun(object[] passParameters)
 		{
 			initSelfTestUtils();
-			bool pause = false;
+			bool abortFlag = false;
 			bool retry = false;
-			bool skip = false;
+			bool testRepeat = false;
 
 			int index = OperationNumber;
 
@@ -50,14 +50,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 				MxgCalUtils.checkInstErrors(Dut);
 
 				outcome = PrimaryOutcome.Pass;
-				skip = false;
+				testRepeat = false;
 
 				double boxTemp = 100 * Dut.ReadAbus("RF: ALC_TC", 0x80, 20.0, 1);
 				string tempMsg = string.Format("\nBox temp is {0} C.", boxTemp);
 				LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ALL, tempMsg);
 
 				index = 0;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -66,14 +66,14 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						measurementDatum = (alcLatch & 0x4) >> 2; //bit is on when heater has failed
 						if (!compareDatumToLimits(index, measurementDatum, label))
 							outcome = PrimaryOutcome.Fail;
-						checkFlagsAndPause(index, measurementDatum, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, measurementDatum, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, measurementDatum, label);
 				}
 
 				index = 1;
-				if (!(skip | AbortRequested))
+				if (!(testRepeat | AbortRequested))
 				{
 					do
 					{
@@ -83,7 +83,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						calcHeaterVoltage = measurementDatum + ((boxTemp - 38.6) * nominalVoltageAt38_6) / 55.0;
 						if (!compareDatumToLimits(index, calcHeaterVoltage, label))
 							outcome = PrimaryOutcome.Fail;
-						checkFlagsAndPause(index, calcHeaterVoltage, label, out retry, out skip, out pause);
+						checkFlagsAndPause(index, calcHeaterVoltage, label, out retry, out testRepeat, out abortFlag);
 					}
 					while (retry);
 					addTestResult(index, calcHeaterVoltage, label);
@@ -96,7 +96,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 				MxgCalUtils.writeLogfileFooter(this, outcome);
 			}
-			while (skip);
+			while (testRepeat);
 
 			return outcome;
 		}

@@ -95,7 +95,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool retryOperation = false;    // operation execution/retry control
             bool pauseRequested = false;    // operation pause requested
-            bool skipOperation = false;     // operation skip control
+            bool abortFlag = false;     // operation skip control
 
             // store the current operation number in the case it is changed with the "Operations List"
             int localOperationNumber = OperationNumber;
@@ -132,7 +132,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_I", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -146,7 +146,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_I_BAR", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -164,7 +164,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_I", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -178,7 +178,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_I_BAR", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -198,7 +198,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mRefI = mdata;
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -213,7 +213,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mRefIbar = mdata;
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -227,7 +227,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 4, 8192, 0, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -241,7 +241,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 1, 4, 8192, 0, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -255,7 +255,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 4, 8192, 8192, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -269,7 +269,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 1, 4, 8192, 8192, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -283,7 +283,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 4, 0x2000, 0x3fff, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -297,7 +297,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 1, 4, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -311,7 +311,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 0, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -325,7 +325,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 1, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -339,7 +339,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 2, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -353,7 +353,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 4, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -367,7 +367,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 0, 0, 0x3000, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -381,7 +381,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 0, 8192, 0x3000, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -395,7 +395,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(0, 0, 0, 0x3fff, 0x3000, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -413,7 +413,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_Q", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -427,7 +427,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_Q_BAR", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -445,7 +445,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_Q", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -459,7 +459,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = Dut.ReadAbus("BB: ADC_INT_Q_BAR", 20);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -479,7 +479,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mRefQ = mdata;
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -494,7 +494,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mRefQbar = mdata;
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                           out skipOperation);
+                                           out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -508,7 +508,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 4, 8192, 0, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -522,7 +522,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 1, 4, 8192, 0, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -536,7 +536,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 4, 8192, 8192, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -550,7 +550,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 1, 4, 8192, 8192, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -564,7 +564,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 4, 0x2000, 0x3fff, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -578,7 +578,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 1, 4, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -592,7 +592,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 0, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -606,7 +606,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 1, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -620,7 +620,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 2, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -634,7 +634,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 4, 0x2000, 0x3FFF, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -648,7 +648,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 0, 0, 0x3000, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -662,7 +662,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 0, 8192, 0x3000, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }
@@ -676,7 +676,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         mdata = testExtInCal(1, 0, 0, 0x3fff, 0x3000, 1);
                         if (!compareDatumToLimits(datumNumber, mdata, strTestName)) outcome = PrimaryOutcome.Fail;
                         checkFlagsAndPause(datumNumber, mdata, strTestName, out pauseRequested, out retryOperation,
-                                            out skipOperation);
+                                            out abortFlag);
                     } while (pauseRequested);
                     addTestResult(datumNumber, mdata, strTestName);
                 }

@@ -113,9 +113,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
 
             // these two flags must be inited before used
-            bool successfulRun = false;
-            bool repeatFrom = false;
-            bool decrMeasured = false;
+            bool testRepeat = false;
+            bool condRepeat = false;
+            bool abortFlag = false;
 
             // allow for the meas to sometime not start from the beginning, i.e. on NotCalibrated/Bypass when user wants Cal
             int start = this.OperationNumber;
@@ -146,7 +146,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 MxgCalUtils.checkInstErrors(Dut);  // new consistent method, no return type required
                 out_outcome = PrimaryOutcome.Passed;
-                successfulRun = false;
+                testRepeat = false;
 
                     ((ISourceAdjustment)Dut).WriteLatch("BB: ARB_INTERRUPT_MASK", 0);
 
@@ -156,7 +156,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 0;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -173,8 +173,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -186,7 +186,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 0 ---
                     measNumber = 1;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -201,8 +201,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -213,7 +213,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 2;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -228,8 +228,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -240,7 +240,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 0 ---
                     measNumber = 3;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -255,8 +255,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -267,7 +267,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 4;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -280,8 +280,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -292,7 +292,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 0 ---
                     measNumber = 5;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -305,8 +305,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -317,7 +317,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 6;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -332,8 +332,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -344,7 +344,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 0 ---
                     measNumber = 7;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -359,8 +359,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -371,7 +371,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 8;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -384,8 +384,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -396,7 +396,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 0 ---
                     measNumber = 9;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -409,8 +409,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -421,7 +421,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 10;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -434,8 +434,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -446,7 +446,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 0 ---
                     measNumber = 11;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -459,8 +459,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -471,7 +471,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 1 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 12;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -486,8 +486,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -498,7 +498,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 1 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 13;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -513,8 +513,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -525,7 +525,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 1 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 14;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -538,8 +538,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -550,7 +550,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 15;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -565,8 +565,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -577,7 +577,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 0 ---
                     measNumber = 16;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -592,8 +592,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -604,7 +604,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 17;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -621,8 +621,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -633,7 +633,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 1 ---
                     measNumber = 18;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -648,8 +648,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -660,7 +660,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 19;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -675,8 +675,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -687,7 +687,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 1 ---
                     measNumber = 20;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -702,8 +702,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -714,7 +714,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 21;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -727,8 +727,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -739,7 +739,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 1 ---
                     measNumber = 22;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -752,8 +752,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -764,7 +764,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 23;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -779,8 +779,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -791,7 +791,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 1 ---
                     measNumber = 24;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -806,8 +806,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -818,7 +818,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 25;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -831,8 +831,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -843,7 +843,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 1 ---
                     measNumber = 26;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -856,8 +856,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -868,7 +868,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 27;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -881,8 +881,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -893,7 +893,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 1 --- IQ ? 1 ---
                     measNumber = 28;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -906,8 +906,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -918,7 +918,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 1 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 29;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -933,8 +933,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -945,7 +945,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 1 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 30;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -960,8 +960,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -972,7 +972,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 1 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 31;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -985,8 +985,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -997,7 +997,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 32;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -1012,8 +1012,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -1024,7 +1024,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                     //  --- fine ? 0 --- Invert ? 0 --- IQ ? 1 ---
                     measNumber = 33;
                     
-                    if (!successfulRun && !(this.AbortRequested))
+                    if (!testRepeat && !(this.AbortRequested))
                     {
                         do // begin Repeat
                         {
@@ -1039,8 +1039,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(measNumber, retVal, measName, 
-                                out repeatFrom, out successfulRun, out decrMeasured);
-                        } while (repeatFrom); // end Repeat
+                                out condRepeat, out testRepeat, out abortFlag);
+                        } while (condRepeat); // end Repeat
 
                         addTestResult(measNumber, retVal, measName);
                     }
@@ -1063,7 +1063,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // run this whole group of tests as many times as the experts says
             }
-            while (successfulRun);
+            while (testRepeat);
 
 
             SelfTestUtils.recallLatches(latchList, latchValues);

@@ -35,8 +35,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Starting point to run module
             initSelfTestUtils();
 
-            bool passed = false;
-            bool forcepass = false;
+            bool testRepeat = false;
+            bool condRepeat = false;
             bool abortErrors = false;
             int savedOperationNum = OperationNumber;
             double loopIntValue = 0;
@@ -71,7 +71,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 testStatus = PrimaryOutcome.Success;
-                passed = false; // clear prior value of passed
+                testRepeat = false; // clear prior value of passed
 
                 Dut.Frequency_MHz = 1000;
                 SelfTestUtils.initOutput();
@@ -98,7 +98,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Loop Int centered test
                 int testCondition = 0;
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -116,9 +116,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 
                         if (!compareDatumToLimits(testCondition, loopIntValue, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, loopIntValue, resultStr);
                 }
@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Unlevel test
                 testCondition = 1;
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -135,9 +135,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         loopIntValue = testUnlevelDet(0);
 
                         if (!compareDatumToLimits(testCondition, loopIntValue, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, loopIntValue, resultStr);
                 }
@@ -145,7 +145,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Loop Int Low test
                 testCondition = 2;
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -159,9 +159,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         loopIntValue = Dut.ReadAbus("RF: ALC_LOOP_INT", 256, 20.0, 0.0);
 
                         if (!compareDatumToLimits(testCondition, loopIntValue, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, loopIntValue, resultStr);
                 }
@@ -169,16 +169,16 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Unlevel low test
                 testCondition = 3;
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
                         resultStr = "ALC Unlevel Det Low";
                         loopIntValue = testUnlevelDet(1);
                         if (!compareDatumToLimits(testCondition, loopIntValue, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, loopIntValue, resultStr);
                 }
@@ -186,7 +186,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Loop Int High Test
                 testCondition = 4;
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -200,9 +200,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         loopIntValue = Dut.ReadAbus("RF: ALC_LOOP_INT", 256, 20.0, 0.0);
 
                         if (!compareDatumToLimits(testCondition, loopIntValue, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, loopIntValue, resultStr);
                 }
@@ -210,16 +210,16 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Unlevel high test
                 testCondition = 5;
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
                         resultStr = "ALC Unlevel Det High";
                         loopIntValue = testUnlevelDet(1);
                         if (!compareDatumToLimits(testCondition, loopIntValue, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, loopIntValue, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, loopIntValue, resultStr);
                 }
@@ -230,7 +230,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
-            while (passed); // Allows the program to be repeated if TM Client
+            while (testRepeat); // Allows the program to be repeated if TM Client
 
             // restore frequency
             Dut.Frequency_MHz = origFreq;

@@ -28,8 +28,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             // Starting point to run module
             initSelfTestUtils();
-            bool passed = false;
-            bool forcepass = false;
+            bool testRepeat = false;
+            bool condRepeat = false;
             bool abortErrors = false;
             int savedOperationNum = OperationNumber;
             PrimaryOutcome testStatus;
@@ -42,7 +42,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 testStatus = PrimaryOutcome.Success;
-                passed = false; // clear prior value of passed
+                testRepeat = false; // clear prior value of passed
 
                 Dut.WriteLatch("RF: INT_ENABLE", ((int) Dut.ReadLatch("RF: INT_ENABLE")) & 0xFFFF0F);
 
@@ -63,7 +63,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 int testCondition = 0;
 
 
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -75,9 +75,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         testResult = Dut.ReadAbus("RF: MIXER_OFFSET_LOOP", 1024, 20.0, 1.0);
 
                         if (!compareDatumToLimits(testCondition, testResult, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, testResult, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, testResult, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, testResult, resultStr);
                 }
@@ -85,7 +85,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 testCondition = 1;
 
 
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -97,9 +97,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         testResult = Dut.ReadAbus("RF: MIXER_OFFSET_LOOP", 1024, 20.0, 1.0);
 
                         if (!compareDatumToLimits(testCondition, testResult, resultStr)) testStatus = PrimaryOutcome.Failure;
-                        checkFlagsAndPause(testCondition, testResult, resultStr, out forcepass, out passed, out abortErrors);
+                        checkFlagsAndPause(testCondition, testResult, resultStr, out condRepeat, out testRepeat, out abortErrors);
                     }
-                    while (forcepass);
+                    while (condRepeat);
 
                     addTestResult(testCondition, testResult, resultStr);
                 }
@@ -110,7 +110,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
 
             }
-            while (passed); // Allows the program to be repeated if TM Client
+            while (testRepeat); // Allows the program to be repeated if TM Client
 
             SelfTestUtils.recallLatches(latchList, latchValues);
 

@@ -29,8 +29,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             // Starting point to run module
             initSelfTestUtils();
 
-            bool passed = false;
-            bool forcepass = false;
+            bool testRepeat = false;
+            bool condRepeat = false;
             bool abortErrors = false;
             double finalMeasurement = 0.0;
             double correctedAtFixedTemp;
@@ -66,9 +66,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 testStatus = PrimaryOutcome.Success;
 
-                passed = false; // clear prior value of passed
+                testRepeat = false; // clear prior value of passed
 
-                if (!passed && !AbortRequested)
+                if (!testRepeat && !AbortRequested)
                 {
                     for (int i = 0; i < testParamArr.Length; i++)
                     {
@@ -97,9 +97,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, resultStr);
 
                             if (!compareDatumToLimits(testCondition, finalMeasurement, testParamArr[i].testConditionName)) testStatus = PrimaryOutcome.Failure;
-                            checkFlagsAndPause(testCondition, finalMeasurement, testParamArr[i].testConditionName, out forcepass, out passed, out abortErrors);
+                            checkFlagsAndPause(testCondition, finalMeasurement, testParamArr[i].testConditionName, out condRepeat, out testRepeat, out abortErrors);
                         }
-                        while (forcepass);
+                        while (condRepeat);
 
                         addTestResult(testCondition, finalMeasurement, testParamArr[i].testConditionName);
                     }
@@ -110,7 +110,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testStatus);
             }
-            while (passed); // Allows the program to be repeated if TM Client
+            while (testRepeat); // Allows the program to be repeated if TM Client
 
             // restore frequency
             Dut.Frequency_MHz = origFreq;

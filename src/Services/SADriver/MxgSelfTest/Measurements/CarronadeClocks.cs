@@ -31,7 +31,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool runAgain = false;
             bool doTest = false;
-            bool doTestRetry = false;
+            bool abortFlag = false;
             int opNumber = OperationNumber;
             string dataElementName;
             double measVal;
@@ -60,7 +60,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);
@@ -78,7 +78,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);
@@ -96,7 +96,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);

@@ -60,7 +60,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool runAgain = false;
             bool doTest = false;
-            bool doTestRetry = false;
+            bool abortFlag = false;
             int opNumber = OperationNumber;
             string dataElementName;
             double measVal = 0;
@@ -147,7 +147,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             passed = PrimaryOutcome.Fail;
 
                         // Check the flags and if necessary pause
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
 
@@ -177,7 +177,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             passed = PrimaryOutcome.Fail;
 
                         // Check the flags and if necessary pause
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
 
@@ -207,7 +207,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             passed = PrimaryOutcome.Fail;
 
                         // Check the flags and if necessary pause
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
 
@@ -233,7 +233,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             passed = PrimaryOutcome.Fail;
 
                         // Check the flags and if necessary pause
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
 

@@ -45,8 +45,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
             bool forceRepeat = false;
-            bool repeatFlag = false;
-            bool sigSubItemFlag;
+            bool abortFlag = false;
+            bool condRepeat;
 
 
             int operationID = OperationNumber;
@@ -88,9 +88,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "ALC Bulk R Delta";
                         meas = bulkRTest();
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 

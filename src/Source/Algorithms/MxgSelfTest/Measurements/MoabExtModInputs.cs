@@ -55,8 +55,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
             bool forceRepeat = false;
-            bool repeatFlag = false;
-            bool sigSubItemFlag;
+            bool abortFlag = false;
+            bool condRepeat;
 
             int operationID = OperationNumber;
 
@@ -111,9 +111,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         meas = testCalSignals(1, CalMode.OFFSET, InputResistance.OPEN, out posVolt, out negVolt);
                         calSignalOffset = - (int)Math.Round(meas);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -128,9 +128,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ext 1 Offset Cal Signal CM";
                         meas = (posVolt + negVolt) / 2;
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -147,9 +147,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         meas = readAdc(1, 0);
                         calSignalOffset = -(int)Math.Round(meas);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
                 }
@@ -163,9 +163,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ext 1 Gain Cal Open";
                          meas = testCalSignals(1, CalMode.GAIN, InputResistance.OPEN, out posVolt, out negVolt);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -180,9 +180,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ext 1 Gain Cal Open ADC";
                         meas = readAdc(1, calSignalOffset);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -199,9 +199,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         meas = testCalSignals(2, CalMode.OFFSET, InputResistance.OPEN, out posVolt, out negVolt);
                         calSignalOffset = -(int)Math.Round(meas);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -216,9 +216,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ext 2 Offset Cal Signal CM";
                         meas = (posVolt + negVolt) / 2;
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -235,9 +235,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         meas = readAdc(2, 0);
                         calSignalOffset = -(int)Math.Round(meas);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
                 }
@@ -251,9 +251,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ext 2 Gain Cal Open";
                         meas = testCalSignals(2, CalMode.GAIN, InputResistance.OPEN, out posVolt, out negVolt);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -268,9 +268,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ext 2 Gain Cal Open ADC";
                         meas = readAdc(2, calSignalOffset);
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 

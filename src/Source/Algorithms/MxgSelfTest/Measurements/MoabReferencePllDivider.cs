@@ -37,8 +37,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
             bool forceRepeat = false;
-            bool repeatFlag = false;
-            bool sigSubItemFlag;
+            bool abortFlag = false;
+            bool condRepeat;
 
 
             int operationID = OperationNumber;
@@ -79,9 +79,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ref Divider Low";
                         meas = measureTuneVolt(39.9997) - rel2zero;
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
 
@@ -95,9 +95,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         text = "Ref Divider High";
                         meas = measureTuneVolt(40.0003) - rel2zero;
                         if (!compareDatumToLimits(srNumber, meas, text)) retVal = PrimaryOutcome.Fail;
-                        checkFlagsAndPause(srNumber, meas, text, out sigSubItemFlag, out forceRepeat, out repeatFlag);
+                        checkFlagsAndPause(srNumber, meas, text, out condRepeat, out forceRepeat, out abortFlag);
                     }
-                    while (sigSubItemFlag);
+                    while (condRepeat);
 
                     addTestResult(srNumber, meas, text);
                 }

@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
 			bool userPause = false ; 
 
-			bool wasSkipped = false ; 
+			bool abortFlag = false ; 
 
 			int localOperationNumber = OperationNumber ; 
 
@@ -185,7 +185,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; alllow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -237,7 +237,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -276,7 +276,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -311,7 +311,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; alllow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -363,7 +363,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user to skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -402,7 +402,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -437,7 +437,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; alllow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -489,7 +489,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user to skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -528,7 +528,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -563,7 +563,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; alllow user to skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -614,7 +614,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -653,7 +653,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 						// Check flags and pause; allow user skip or retry.
 						//
-						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+						checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 					} while (userPause);
 
 					// Add most recent result to the result report.
@@ -703,7 +703,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; alllow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -755,7 +755,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -794,7 +794,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause;
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -829,7 +829,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; alllow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -881,7 +881,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -920,7 +920,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -955,7 +955,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; alllow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -1007,7 +1007,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -1048,7 +1048,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -1083,7 +1083,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; alllow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -1134,7 +1134,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.
@@ -1173,7 +1173,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						
 							// Check flags and pause; allow user skip or retry.
 							//
-							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out wasSkipped);
+							checkFlagsAndPause(opIndex, currentDatum, currentLimitName, out userPause, out doRetry, out abortFlag);
 						} while (userPause);
 
 						// Add most recent result to the result report.

@@ -69,7 +69,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool retest = false;
             bool abort = false;
-            bool fail = false; //individual test fail
+            bool condRepeat = false; //individual test fail
             bool programFpga = false; //flag to check if bit file has to be reloaded
 
             int testNum = OperationNumber;
@@ -107,9 +107,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testNum, measVal, paramName))
                             status = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testNum, measVal, paramName, out fail, out retest, out abort);
+                        checkFlagsAndPause(testNum, measVal, paramName, out condRepeat, out retest, out abort);
                     }
-                    while (fail);
+                    while (condRepeat);
                     addTestResult(testNum, measVal, paramName);
                 }
 
@@ -125,9 +125,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testNum, measVal, paramName))
                             status = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testNum, measVal, paramName, out fail, out retest, out abort);
+                        checkFlagsAndPause(testNum, measVal, paramName, out condRepeat, out retest, out abort);
                     }
-                    while (fail);
+                    while (condRepeat);
                     addTestResult(testNum, measVal, paramName);
                 }
 
@@ -143,9 +143,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testNum, measVal, paramName))
                             status = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testNum, measVal, paramName, out fail, out retest, out abort);
+                        checkFlagsAndPause(testNum, measVal, paramName, out condRepeat, out retest, out abort);
                     }
-                    while (fail);
+                    while (condRepeat);
                     addTestResult(testNum, measVal, paramName);
                 }
 
@@ -161,9 +161,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(testNum, measVal, paramName))
                             status = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(testNum, measVal, paramName, out fail, out retest, out abort);
+                        checkFlagsAndPause(testNum, measVal, paramName, out condRepeat, out retest, out abort);
                     }
-                    while (fail);
+                    while (condRepeat);
                     addTestResult(testNum, measVal, paramName);
                 }
 

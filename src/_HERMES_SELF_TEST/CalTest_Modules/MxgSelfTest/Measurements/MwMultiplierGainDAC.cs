@@ -75,7 +75,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool retest = false;
             bool abort = false;
-            bool fail = false; //individual test fail
+            bool condRepeat = false; //individual test fail
             double measVal = 0;
 
             double boxTemperature;
@@ -174,9 +174,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             if (!compareDatumToLimits(testNum, measVal, testConds[j].testConditionName))
                                 status = PrimaryOutcome.Fail;
 
-                            checkFlagsAndPause(testNum, measVal, testConds[j].testConditionName, out fail, out retest, out abort);
+                            checkFlagsAndPause(testNum, measVal, testConds[j].testConditionName, out condRepeat, out retest, out abort);
                         }
-                        while (fail);
+                        while (condRepeat);
                         addTestResult(testNum, measVal, testConds[j].testConditionName);                    
                         base.IncrementProgress();
                     }               

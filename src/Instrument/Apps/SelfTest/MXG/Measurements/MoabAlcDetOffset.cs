@@ -45,7 +45,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
 
             bool rerun = false, reread = false;
-            bool adjustsOk = false;
+            bool abortFlag = false;
             int opNum = OperationNumber;
             string mName;
             double measured_modOffset = 0.0;
@@ -103,7 +103,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modOffset, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);

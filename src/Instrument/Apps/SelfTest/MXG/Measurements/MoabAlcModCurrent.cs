@@ -44,7 +44,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             initSelfTestUtils();
 
             bool rerun = false, reread = false;
-            bool adjustsOk = false;
+            bool abortFlag = false;
             int opNum = OperationNumber;
             string mName;
             double measured_modI = 0.0;
@@ -137,7 +137,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
                     while (reread == true);
                     addTestResult(i, measured_modI, mName);
@@ -164,7 +164,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
                     while (reread == true);
                     addTestResult(i, measured_modI, mName);
@@ -190,7 +190,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
                     while (reread == true);
                     addTestResult(i, measured_modI, mName);
@@ -216,7 +216,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
                     while (reread == true);
                     addTestResult(i, measured_modI, mName);
@@ -244,7 +244,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(i, measured_modI, mName,
-                                               out reread, out rerun, out adjustsOk);
+                                               out reread, out rerun, out abortFlag);
                         }
                         while (reread == true);
                         addTestResult(i, measured_modI, mName);
@@ -270,7 +270,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(i, measured_modI, mName,
-                                               out reread, out rerun, out adjustsOk);
+                                               out reread, out rerun, out abortFlag);
                         }
                         while (reread == true);
                         addTestResult(i, measured_modI, mName);
@@ -296,7 +296,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(i, measured_modI, mName,
-                                               out reread, out rerun, out adjustsOk);
+                                               out reread, out rerun, out abortFlag);
                         }
                         while (reread == true);
                         addTestResult(i, measured_modI, mName);
@@ -322,7 +322,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             }
 
                             checkFlagsAndPause(i, measured_modI, mName,
-                                               out reread, out rerun, out adjustsOk);
+                                               out reread, out rerun, out abortFlag);
                         }
                         while (reread == true);
                         addTestResult(i, measured_modI, mName);
@@ -370,7 +370,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -395,7 +395,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -420,7 +420,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -445,7 +445,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -490,7 +490,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -514,7 +514,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -538,7 +538,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);
@@ -562,7 +562,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         }
 
                         checkFlagsAndPause(i, measured_modI, mName,
-                                           out reread, out rerun, out adjustsOk);
+                                           out reread, out rerun, out abortFlag);
                     }
 
                     while (reread == true);

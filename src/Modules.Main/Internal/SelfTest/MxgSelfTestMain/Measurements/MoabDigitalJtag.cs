@@ -41,9 +41,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool passedLimits = false;
+            bool testRepeat = false;
             bool promptToVerify = false;
-            bool hasTimeoutPromptAlreadyPopped = false;
+            bool abortFlag = false;
 
             int testIndex = OperationNumber;
             PrimaryOutcome testOutcome;
@@ -53,7 +53,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 testOutcome = PrimaryOutcome.Pass;
-                passedLimits = false;
+                testRepeat = false;
 
                 string criteria;
                 double measResult;
@@ -61,7 +61,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "JTAG Chain" RF: Feldspar RF: Sail Bridge ESCL: SerDes FPGA, ATHENA & RF: XCF32
                 int iiDataPoint = 0;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -74,7 +74,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -93,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome);
             }
-            while (passedLimits == true);
+            while (testRepeat == true);
 
             Dut.WriteDevice(":DIAG:FMWR:TEST 2106,0,0,\"\""); //Turn off all testmode states
 

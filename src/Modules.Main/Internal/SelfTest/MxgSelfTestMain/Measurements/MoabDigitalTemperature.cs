@@ -40,9 +40,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool passedLimits = false;
+            bool testRepeat = false;
             bool promptToVerify = false;
-            bool hasTimeoutPromptAlreadyPopped = false;
+            bool abortFlag = false;
 
             int testIndex = OperationNumber;
             PrimaryOutcome testOutcome;
@@ -53,7 +53,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 testOutcome = PrimaryOutcome.Pass;
-                passedLimits = false;
+                testRepeat = false;
                 tempResult.Clear();
 
                 string criteria;
@@ -63,7 +63,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 int iiDataPoint = 0;
                 string temps;
 
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     int countBefore = tempResult.Count;
                     do
@@ -82,7 +82,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "Bridge FPGA Temperature" 
                 iiDataPoint = 1;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -107,7 +107,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -117,7 +117,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "PS Temperature Sense" 
                 iiDataPoint = 2;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     int countBefore = tempResult.Count;
                     do
@@ -137,7 +137,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -148,7 +148,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 iiDataPoint = 3;
                 if (Dut.IsTripleLoop)
                 {
-                    if (false == passedLimits && !AbortRequested)
+                    if (false == testRepeat && !AbortRequested)
                     {
                         int countBefore = tempResult.Count;
                         do
@@ -166,7 +166,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 testOutcome = PrimaryOutcome.Fail;
                             }
                             checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                               out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                               out testRepeat, out abortFlag);
                         }
                         while (promptToVerify == true);
                         // check limits, user retest, set flags
@@ -177,7 +177,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "ALC Temperature Sense"
                 iiDataPoint = 4;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     int countBefore = tempResult.Count;
                     do
@@ -195,7 +195,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -205,7 +205,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "Max Temperature Difference" 
                 iiDataPoint = 5;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -219,7 +219,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -236,7 +236,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome);
             }
-            while (passedLimits == true);
+            while (testRepeat == true);
 
             return testOutcome;
         }

@@ -32,9 +32,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool passedLimits = false;
+            bool testRepeat = false;
             bool promptToVerify = false;
-            bool hasTimeoutPromptAlreadyPopped = false;
+            bool abortFlag = false;
 
             int testIndex = OperationNumber;
             SelfTestUtils.saveLatches(latchList, latchValues);
@@ -57,7 +57,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 testOutcome = PrimaryOutcome.Pass;
-                passedLimits = false;
+                testRepeat = false;
 
                 int intEnableVal = (int)Dut.ReadLatch("RF: INT_ENABLE");
                 Dut.WriteLatch("RF: INT_ENABLE", intEnableVal & 871);   // keep only bits 0-2, 5, 6, 8 and 9
@@ -73,7 +73,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for HBW, Gain 1 (REF_PLL_GAIN_BW=126)
                 int iiDataPoint = 0;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -84,7 +84,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -94,7 +94,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for HBW, Gain 2 (REF_PLL_GAIN_BW=125)
                 iiDataPoint = 1;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -105,7 +105,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -115,7 +115,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for HBW, Gain 3 (REF_PLL_GAIN_BW=123)
                 iiDataPoint = 2;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -136,7 +136,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for HBW, Gain 4 (REF_PLL_GAIN_BW=119)
                 iiDataPoint = 3;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -147,7 +147,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -159,7 +159,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 if (!Dut.IsSingleLoop || !Dut.IsuWave)
                 {
                     iiDataPoint = 4;
-                    if (false == passedLimits && !AbortRequested)
+                    if (false == testRepeat && !AbortRequested)
                     {
                         do
                         {
@@ -170,7 +170,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                                 testOutcome = PrimaryOutcome.Fail;
                             }
                             checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                               out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                               out testRepeat, out abortFlag);
                         }
                         while (promptToVerify == true);
                         // check limits, user retest, set flags
@@ -181,7 +181,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for Low fbBW, High capBW, Gain 3 (REF_PLL_GAIN_BW=187)
                 iiDataPoint = 5;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -192,7 +192,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -202,7 +202,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for Low fbBW, Low capBW, Gain 3 (REF_PLL_GAIN_BW=155)
                 iiDataPoint = 6;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -213,7 +213,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -231,7 +231,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome);
             }
-            while (passedLimits == true);
+            while (testRepeat == true);
 
             SelfTestUtils.setRefNf(NF);             // Return the reference oscillator to its normal state
             SelfTestUtils.recallLatches(latchList, latchValues);

@@ -38,9 +38,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
         {
             initSelfTestUtils();
 
-            bool passedLimits = false;
+            bool testRepeat = false;
             bool promptToVerify = false;
-            bool hasTimeoutPromptAlreadyPopped = false;
+            bool abortFlag = false;
 
             int testIndex = OperationNumber;
             SelfTestUtils.saveLatches(latchList, latchValues);
@@ -53,7 +53,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.writeLogfileHeader(this);
                 MxgCalUtils.checkInstErrors(Dut);
                 testOutcome = PrimaryOutcome.Pass;
-                passedLimits = false;
+                testRepeat = false;
 
                 Dut.Frequency_MHz = 562.5;
 
@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 int iiDataPoint = 0;
                 string criteria;
                 double measResult;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -79,7 +79,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -88,7 +88,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "PLL Under" at 25 less than the mid-range voltage
                 iiDataPoint = 1;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -102,7 +102,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -111,7 +111,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                 // Test for "PLL Over" at 25 more than the mid-range voltage
                 iiDataPoint = 2;
-                if (false == passedLimits && !AbortRequested)
+                if (false == testRepeat && !AbortRequested)
                 {
                     do
                     {
@@ -125,7 +125,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                             testOutcome = PrimaryOutcome.Fail;
                         }
                         checkFlagsAndPause(iiDataPoint, measResult, criteria, out promptToVerify,
-                                           out passedLimits, out hasTimeoutPromptAlreadyPopped);
+                                           out testRepeat, out abortFlag);
                     }
                     while (promptToVerify == true);
                     // check limits, user retest, set flags
@@ -140,7 +140,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                 MxgCalUtils.checkInstErrors(Dut);
                 MxgCalUtils.writeLogfileFooter(this, testOutcome);
             }
-            while (passedLimits == true);
+            while (testRepeat == true);
 
             Dut.Frequency_MHz = originalFrequency;
 

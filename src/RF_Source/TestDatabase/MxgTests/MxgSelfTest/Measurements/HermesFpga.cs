@@ -56,7 +56,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool runAgain = false;
             bool doTest = false;
-            bool doTestRetry = false;
+            bool abortFlag = false;
             bool abort = false;
             int opNumber = OperationNumber;
             string dataElementName;
@@ -87,7 +87,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);
@@ -105,7 +105,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);
@@ -123,7 +123,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);
@@ -141,7 +141,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!compareDatumToLimits(datIndex, measVal, dataElementName))
                             passed = PrimaryOutcome.Fail;
 
-                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out doTestRetry);
+                        checkFlagsAndPause(datIndex, measVal, dataElementName, out doTest, out runAgain, out abortFlag);
 
                     } while (doTest);
                     addTestResult(datIndex, measVal, dataElementName);

@@ -23,7 +23,6 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
             bool doAlgoAgain = false;
             bool condRepeat = false;
-            bool testRepeat = false;
             bool abortFlag = false;
             double datum;
             double savedFrequencyHz = this.Dut.Frequency_MHz;
@@ -74,8 +73,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
                         if (!this.compareDatumToLimits(condNum, datum, condName))
                             algoResult = PrimaryOutcome.Fail;
 
-                        this.checkFlagsAndPause(condNum, datum, condName, out testRepeat, out doAlgoAgain, out abortFlag);
-                    } while (testRepeat);
+                        this.checkFlagsAndPause(condNum, datum, condName, out condRepeat, out doAlgoAgain, out abortFlag);
+                    } while (condRepeat);
 
                     //  add test result to the status service
                     this.addTestResult(condNum, datum, condName);

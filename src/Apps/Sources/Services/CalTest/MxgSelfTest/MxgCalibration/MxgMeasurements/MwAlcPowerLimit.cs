@@ -42,7 +42,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
       //local variables
          bool measureRetry = false;
          bool repeatMeasurement = false;
-         bool ignore = false;
+         bool abortFlag = false;
          bool passFlag = true;
 
          double tempCorrection, boxTemp;
@@ -208,7 +208,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements {
                      if( !passFlag )
                         overallResults = PrimaryOutcome.Fail;
 
-                     checkFlagsAndPause( i, datum, testSetup[i].testConditionName, out repeatMeasurement, out measureRetry, out ignore );
+                     checkFlagsAndPause( i, datum, testSetup[i].testConditionName, out repeatMeasurement, out measureRetry, out abortFlag );
                   } while( repeatMeasurement );
 
                //Writes the results of the test to the pdf log file and enables writing to the testResults datatable

@@ -61,7 +61,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 			initSelfTestUtils();
 			bool loopTest = false;
 			bool retryMeasurement = false;
-			bool pauseFlag = false;
+			bool abortFlag = false;
 			int operationNumber = OperationNumber;
 			SelfTestUtils.saveLatches(latchList, latchValues);
 			PrimaryOutcome primaryOutcome;
@@ -88,7 +88,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -106,7 +106,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -124,7 +124,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -142,7 +142,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -160,7 +160,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -178,7 +178,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -197,7 +197,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -216,7 +216,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -235,7 +235,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -254,7 +254,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -275,7 +275,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -296,7 +296,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -317,7 +317,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -338,7 +338,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -356,7 +356,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -374,7 +374,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -392,7 +392,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -410,7 +410,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -428,7 +428,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -446,7 +446,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -465,7 +465,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -484,7 +484,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -503,7 +503,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -522,7 +522,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -543,7 +543,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -564,7 +564,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -585,7 +585,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
@@ -606,7 +606,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 						{
 							primaryOutcome = (PrimaryOutcome)4;
 						}
-						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out pauseFlag);
+						checkFlagsAndPause(testIndex, measurement, testName, out retryMeasurement, out loopTest, out abortFlag);
 					}
 					while (retryMeasurement);
 					addTestResult(testIndex, measurement, testName);
