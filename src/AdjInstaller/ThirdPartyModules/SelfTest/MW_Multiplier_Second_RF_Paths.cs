@@ -234,7 +234,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
 
                             }
 
-                        #region 505046402 stuff
+                        #region 13.5 - 16.0 GHz paths (option 520 and above)
                             // Only check multipler for opt 520 and greater
                             if ( maxFrequency > 13000 )
                             {
