@@ -93,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Measurements
             MxgCalUtils.checkInstErrors(Dut);
             			functionResult = PrimaryOutcome.Pass;
 			
-			// Initialize exit flag.
+			// Initialize test repeat flag.
             testRepeat = false;
 
             // Read ALC control word
