@@ -92,7 +92,7 @@ namespace MxgSelfTest.Tests
         [Fact]
         public void SwitchFaultsAboveTheMaximumFrequencyAreNotRecorded()
         {
-            ExampleRun run = ExampleRun.Start("--set", "model = N5183B", "--set", "uwave = true", "--set", "maxfreq_mhz = 8000", "1301");
+            ExampleRun run = ExampleRun.Start(Microwave.Concat(new[] { "--set", "maxfreq_mhz = 8000", "1301" }).ToArray());
 
             Assert.Contains(run.Conditions, c => c.Name == "SW_Fault @ 6GHz");
             Assert.DoesNotContain(run.Conditions, c => c.Name == "SW_Fault @ 9GHz");
