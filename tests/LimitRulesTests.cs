@@ -59,11 +59,12 @@ namespace MxgSelfTest.Tests
         }
 
         [Fact]
-        public void MissingOrBrokenLimitsFileFailsEveryCondition()
+        public void MissingOrBrokenLimitsFileIsReportedAndFailsEveryCondition()
         {
             foreach (string xml in new[] { null, "not XML" })
             {
                 ExampleRun run = RunWithLimits(xml);
+                Assert.Contains("MESSAGE: An error occurred while reading the XML limit string.", run.Output);
                 Assert.Equal(16, run.Conditions.Count);
                 Assert.All(run.Conditions, c => Assert.True(double.IsNaN(c.Lower) && double.IsNaN(c.Upper) && c.Status == "Fail"));
                 Assert.Equal("Fail", run.Statuses[103]);

@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest
             if (typeof(IDatapointService).IsAssignableFrom(serviceType) || typeof(MxgDatapointService).IsAssignableFrom(serviceType))
             {
                  service = new MxgDatapointService((IConfigurationService)GetService(typeof(IConfigurationService)),   
-                      (IMxgAdjustment)((Agilent.CalTest.Common.Services.SubModuleService)new Agilent.CalTest.Modules.MxgCalibration.WrapperServices.SubModuleService((IEquipmentService)GetService(typeof(IEquipmentService)))).GetSubmodule(this, "DUT", typeof(IMxgAdjustment), true));
+                      (IMxgAdjustment)((Agilent.CalTest.Common.Services.SubModuleService)new Agilent.CalTest.Modules.MxgCalibration.WrapperServices.SubModuleService((IEquipmentService)GetService(typeof(IEquipmentService)))).GetSubmodule(this, "DUT", typeof(IMxgAdjustment), true), (ISequenceService)GetService(typeof(ISequenceService)));
                 return service;
             }
             else

@@ -19,8 +19,9 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.WrapperServices
         const string SELFTEST_XML_LIMITS = "SelfTestLimits.xml";
         SelfTestLimit m_limit;
 
-        public MxgDatapointService(IConfigurationService configurationService, Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut)
+        public MxgDatapointService(IConfigurationService configurationService, Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment dut, ISequenceService sequenceService)
         {
+            MxgDatapointService.SelfTestLimit.Sequence = sequenceService;
             MxgDatapointService.SelfTestLimit.Filename = Path.Combine(new FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName, SELFTEST_XML_LIMITS);
             MxgDatapointService.SelfTestLimit.Instrument = dut;
             m_limit = SelfTestLimit.getSelfTestLimit();
@@ -56,6 +57,7 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.WrapperServices
             private string m_limitRev;
 
             private static Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment s_instrument;
+            private static ISequenceService s_sequence;
             private static SelfTestLimit theSelfTestLimit;
 
             private SelfTestLimit()
@@ -87,6 +89,11 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.WrapperServices
             public static Agilent.Etms.MeasurementDrivers.Interfaces.IMxgAdjustment Instrument
             {
                 set { s_instrument = value; }
+            }
+
+            public static ISequenceService Sequence
+            {
+                set { s_sequence = value; }
             }
 
             public string XmlLimits
@@ -153,6 +160,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.WrapperServices
                 catch (Exception e)
                 {
                     string msg = "An error occurred while reading the XML limit string.\n" + e.Message;
+                    if (null != s_sequence)
+                        s_sequence.PopupDialogBox(msg, "OK", "", "", "", "");
                     m_limitRev = "Invalid Limits";
                     m_lowerLimit.Clear();
                     m_upperLimit.Clear();
