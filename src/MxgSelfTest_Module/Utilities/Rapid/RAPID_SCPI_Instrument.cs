@@ -62,8 +62,8 @@ namespace Agilent.CalTest.Modules.MxgSelfTest.Utilities.Rapid
 			int oldTimeout=scpiIO.TimeOut_ms;
 			scpiIO.TimeOut_ms = timeOut_ms;
 			scpiIO.WriteDevice(":DIAG:EXT:RDSP:DATA?");
-			scpiIO.TimeOut_ms=oldTimeout;
 			byte[] temp=scpiIO.ReadScpiBlock();
+			scpiIO.TimeOut_ms=oldTimeout;
             for (int i = 0; i < buf.Length; i++)
             {
                 buf[i] = (i < temp.Length) ? temp[i] : (byte)0;
